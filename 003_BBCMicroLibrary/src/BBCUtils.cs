@@ -257,7 +257,7 @@ namespace BBCMicroLibrary
             }
         }
 
-        public static FileCreationResult OpenOutputFileWithOverwriteChecking(bool promptIfExists, string outputFilePath, FileFormat outputFormat, string description, string message, FailureAction failureAction)
+        public static FileCreationResult OpenOutputFileWithOverwriteChecking(bool promptIfExists, string outputFilePath, FileFormat outputFormat, string description, string message, FailureAction failureAction = FailureAction.Continue)
         {
             FileCreationResult openResult = OpenOutputFile(outputFilePath, outputFormat, description, promptIfExists, out char response);
             if (openResult == FileCreationResult.Failure || openResult == FileCreationResult.DoNotOverwrite)
@@ -1806,7 +1806,7 @@ namespace BBCMicroLibrary
             return strBytesClean;
         }
 
-        public static bool FileInfoMatchesLists(string[] directoryList, string[] matchSubstringList, BBCFileInfo fileInfoToTest, out string matchingListItems)
+        public static bool FileInfoMatchesLists(string[] directoryList, string[] matchSubstringList, BBCFileInfo fileInfoToTest, ref string? matchingListItems)
         {
             bool informationReturned = false;
             matchingListItems = "";

@@ -6,5 +6,7 @@ public enum DiskType
     /// <summary>
     /// SSD comes first, so it is the default for an unset DiskType.
     /// </summary>
-    SSD, DSD
+    SSD, DSD,
+    // The names BBCReadDiskImage and DumpDiskImage use for the values above
+    Ssd = SSD, SingleSide = SSD, Dsd = DSD
 }

@@ -8,5 +8,10 @@ public enum FileFormat
     /// </summary>
     PlainText, 
     HTML, 
-    BBCode 
+    BBCode,
+    // The names the tools use for the values above
+    Html = HTML,
+    Auto = PlainText,
+    Text = PlainText,
+    Unknown = PlainText
 }
