@@ -672,7 +672,7 @@ namespace BBCMicroLibrary
                 string? testPath = Path.GetDirectoryName(inputDirectoryOnly);
                 testPath ??= @".\";
                 // Find the bottom level folder we want to match against
-                string bottomLevelFolder = Path.GetFileNameWithoutExtension(inputDirectoryOnly);
+                string bottomLevelFolder = Path.GetFileName(inputDirectoryOnly);
                 // The last part of the folder is used as a search pattern in its parent folder, so
                 // wildcards in a folder name match several folders.
                 foreach (string directory in Directory.EnumerateDirectories(testPath, bottomLevelFolder, enumerationOptionsForDirectories))
@@ -2146,6 +2146,8 @@ namespace BBCMicroLibrary
                 WriteLine($"File seems too big at {length_of_file} bytes: {diskFileName} ", informationalColour, outputFormat, OutputFork.ForkToStderr);
                 return;
             }
+            // The whole image is read from its start, wherever the catalogue reads left the reader
+            br.BaseStream.Position = 0;
             byte[] fileContents = br.ReadBytes(length_of_file);
             int fileSize = fileContents.Length;
             // Default to a single sided disk image - note that these are all sided the right way up so there is no code to test for the 'upside-down' bit e.g. like there is for MOD objects

@@ -384,7 +384,7 @@ internal class Program
 		char thisResponse = '\0';
 		// A declined prompt returns -1, which callers count as a skipped export.
 		FileCreationResult checkOutputResult = BBCUtils.CheckForOvewriteAndReturnDecision(exportFilePath, "Export file", promptBeforeOverwrite, ref thisResponse);
-		if (checkOutputResult == FileCreationResult.Failure)
+		if (checkOutputResult == FileCreationResult.DoNotOverwrite)
 		{
 			BBCUtils.WriteErrorLine("You have chosen NOT to overwrite the existing file " + exportFilePath, ConsoleColor.White);
 			return -1;
