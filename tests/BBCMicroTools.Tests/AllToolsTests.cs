@@ -29,4 +29,18 @@ public class AllToolsTests
         Assert.Contains(tool + " [options] source [destination]", result.Err);
         Assert.Contains(reason, result.Err);
     }
+
+    [Fact]
+    public void OpenInBrowserHandsTheOutputFilesToTheBrowserStart()
+    {
+        using var run = new ToolRun();
+        run.Write("scores", Data("ALICE"));
+
+        var toFile = run.RunWithStubs(ToolRun.DataFileToText, "-o", "scores", "scores.html");
+        var toConsole = run.RunWithStubs(ToolRun.DataFileToText, "--open-in-browser", "scores");
+
+        Assert.Contains($"cmd stand-in: the browser would open {Path.Combine(run.Folder, "scores.html")} (exists)", toFile.Out);
+        Assert.Contains("No output files were created so the browser will not be launched", toConsole.Err);
+        Assert.DoesNotContain("cmd stand-in", toConsole.All);
+    }
 }
