@@ -362,7 +362,7 @@ namespace BBCMicroLibrary
                     WriteErrorString("ll) : ", informationalColour);
                     // Keys typed ahead of time are discarded, so an earlier keystroke cannot
                     // answer this prompt.
-                    while (Console.KeyAvailable)
+                    while (responseOverride == '\0' && Console.KeyAvailable)
                     {
                         Console.ReadKey(true);
                     }
@@ -1112,7 +1112,7 @@ namespace BBCMicroLibrary
                 {
                     // There must be room for three more bytes after the token, otherwise the bytes
                     // that follow are left undecoded and a warning is written.
-                    if (LineLength - i >= 3)
+                    if (LineLength - i > 3)
                     {
                         byte b1 = lineData[++i];
                         byte b2 = lineData[++i];
@@ -1309,13 +1309,12 @@ namespace BBCMicroLibrary
                     return;
                 }
             }
-            else if (nextByte == 0xc7 && bytesLeft - currentByteIndex > 2)
+            else if (nextByte == 0xc7 && bytesLeft - currentByteIndex > 1)
             {
                 nextBytePlusOne = lineData[++currentByteIndex];
                 // A two-byte extension follows
                 if (nextBytePlusOne >= 0x8e)
                 {
-                    nextBytePlusTwo = lineData[++currentByteIndex];
                     return;
                 }
                 // Just C7 so far, skip over
@@ -1329,11 +1328,9 @@ namespace BBCMicroLibrary
             else if (nextByte == 0xc8 && bytesLeft - currentByteIndex > 1)
             {
                 nextBytePlusOne = lineData[++currentByteIndex];
-                // A second byte of 0x8e or above followed by another byte forms a three-entry key,
-                // for example C8 8E 00 for CASE.
-                if (nextBytePlusOne >= 0x8e && bytesLeft - currentByteIndex > 1)
+                // A second byte of 0x8e or above forms a two-byte token, for example C8 8E for CASE.
+                if (nextBytePlusOne >= 0x8e)
                 {
-                    nextBytePlusTwo = lineData[++currentByteIndex];
                     return;
                 }
                 // If we didn't find OF further on in the line make the value of nextBytePlusTwo invalid to focus on single C8 words
@@ -2013,8 +2010,8 @@ namespace BBCMicroLibrary
                 byte directoryAndLockedStatus = thisCatalogEntry[7];
                 bool locked = (directoryAndLockedStatus & 0x80) != 0;
                 string directory = Convert.ToChar((byte)(directoryAndLockedStatus & 0x7F)).ToString();
-                // Decode file name, in the first 7 bytes
-                string filename = Encoding.Latin1.GetString(thisCatalogEntry, 0, 7);
+                // Decode file name, in the first 7 bytes, without the spaces that pad it
+                string filename = Encoding.Latin1.GetString(thisCatalogEntry, 0, 7).TrimEnd();
                 // Extract the load address, execution address, and file length
                 byte[] lengthWordAndHalfByte = new byte[2];
                 // The sector 1 fields for entry n begin at 8 + 8n as little-endian words for load,

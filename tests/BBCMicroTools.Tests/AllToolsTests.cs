@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 using static BBCMicroTools.Tests.Samples;
 
@@ -15,6 +16,12 @@ public class AllToolsTests
     [InlineData(ToolRun.BasicToText, "in.bbc out.txt more.txt", "Too many arguments: more.txt")]
     [InlineData(ToolRun.DataFileToText, "in.bbc out.txt more.txt", "Too many arguments: more.txt")]
     [InlineData(ToolRun.ReadDiskImage, "in.ssd out.txt more.txt", "Too many arguments: more.txt")]
+    [InlineData(ToolRun.BasicToText, "in.bbc out.ssd", "The output file extension cannot contain wildcards")]
+    [InlineData(ToolRun.DataFileToText, "in.bbc *.h?ml", "The output file extension cannot contain wildcards")]
+    [InlineData(ToolRun.ReadDiskImage, "in.ssd a*.html", "Wildcard output must be of the form *.<extension>")]
+    [InlineData(ToolRun.DataFileToText, "-a -x in.bbc", "Hex dump and ASII dump are mutually exclusive")]
+    [InlineData(ToolRun.ReadDiskImage, "--side=3 in.ssd", "Valid values for --side are 0, 1, or *, but you used 3")]
+    [InlineData(ToolRun.ReadDiskImage, "--directory= in.ssd", "Please provide required directory letters")]
     public void HelpAndBadCommandLinesShowTheHelpAndTheReasonAndExit160(string tool, string args, string reason)
     {
         using var run = new ToolRun();
@@ -42,5 +49,27 @@ public class AllToolsTests
         Assert.Contains($"cmd stand-in: the browser would open {Path.Combine(run.Folder, "scores.html")} (exists)", toFile.Out);
         Assert.Contains("No output files were created so the browser will not be launched", toConsole.Err);
         Assert.DoesNotContain("cmd stand-in", toConsole.All);
+    }
+
+    [Fact]
+    public void AnExistingOutputIsAskedAboutAllStopsAskingAndForceOverwritesWithoutAsking()
+    {
+        using var run = new ToolRun();
+        run.Write("a.bbc", Acorn((10, "\xe0")));
+        run.Write("b.bbc", Acorn((20, "\xe0")));
+        run.Write("a.bbc.txt", Bytes("OLD"));
+        run.Write("b.bbc.txt", Bytes("OLD"));
+        run.Write("scores", Data(5));
+        run.Write("scores.txt", Bytes("OLD"));
+
+        var all = run.RunAnswering('A', ToolRun.BasicToText, "*.bbc", "*.txt");
+        var forced = run.Run(ToolRun.DataFileToText, "--force", "scores", "scores.txt");
+
+        Assert.Single(Regex.Matches(all.Out, "Do you want to overwrite the existing file"));
+        Assert.Contains("   10 END", run.ReadText("a.bbc.txt"));
+        Assert.Contains("   20 END", run.ReadText("b.bbc.txt"));
+        Assert.Equal(0, forced.ExitCode);
+        Assert.Contains("Output file overwriting " + Path.Combine(run.Folder, "scores.txt"), forced.Err);
+        Assert.Contains("    1:    Int:            5", run.ReadText("scores.txt"));
     }
 }
