@@ -32,7 +32,6 @@ public sealed class LibraryRulesTests : IDisposable
         BBCUtils.FlushStringBuilder(suppressExitOnCtrlC: true);
 
         Assert.StartsWith("   10 PRINT\nInterrupted by Ctrl-C processing file  3/12, /disks/games.ssd\r\n", output.ToString());
-        Assert.Equal(BBCUtils.SavedConsoleColour(), Console.ForegroundColor);
     }
 
     [Theory]

@@ -12,9 +12,9 @@ public sealed class ToolRun : IDisposable
 
     public string Folder { get; }
 
-    public ToolRun(string prefix = "bbc")
+    public ToolRun()
     {
-        Folder = Directory.CreateTempSubdirectory(prefix).FullName;
+        Folder = Directory.CreateTempSubdirectory("bbc").FullName;
     }
 
     public string Write(string name, byte[] bytes)
@@ -82,8 +82,13 @@ public sealed class ToolRun : IDisposable
         });
         // The tool drops keys typed before its prompt, so the key is pressed after the prompt
         // shows, again until the tool echoes it.
+        DateTime deadline = DateTime.Now.AddMinutes(1);
         while (!process.WaitForExit(200))
         {
+            if (DateTime.Now > deadline)
+            {
+                process.Kill(true);
+            }
             string sofar;
             lock (output) { sofar = System.Text.RegularExpressions.Regex.Replace(output.ToString(), @"\x1b(\[[0-9;?]*)?[A-Za-z=>]", ""); }
             string[] afterPrompts = sofar.Split("ll) : ")[1..];
