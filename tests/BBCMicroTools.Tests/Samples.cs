@@ -79,7 +79,7 @@ public static class Samples
         return side;
     }
 
-    /// <summary>A .dsd image: the tracks of the two sides taken in turn, track 0 of side 0, track 0 of side 1, and so on.</summary>
+    /// <summary>A .dsd image: the tracks of the two sides taken in turn, track 0 of side 0, track 0 of side 1, and so on; each side must be whole tracks (sectors a multiple of 10).</summary>
     public static byte[] DoubleSided(byte[] side0, byte[] side1)
     {
         var image = new List<byte>();
