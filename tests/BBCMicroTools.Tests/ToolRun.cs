@@ -80,8 +80,9 @@ public sealed class ToolRun : IDisposable
                 lock (output) { output.Append((char)c); }
             }
         });
-        // The tool drops keys typed before its prompt, so the key is pressed after the prompt
-        // shows, again until the tool echoes it.
+        // The tool drops keys typed before its prompt, and the terminal echoes a key pressed
+        // before the tool reads the console, so the key is pressed after the prompt shows, again
+        // until the tool ends the prompt's line with its answer.
         DateTime deadline = DateTime.Now.AddMinutes(1);
         while (!process.WaitForExit(200))
         {
@@ -92,7 +93,7 @@ public sealed class ToolRun : IDisposable
             string sofar;
             lock (output) { sofar = System.Text.RegularExpressions.Regex.Replace(output.ToString(), @"\x1b(\[[0-9;?]*)?[A-Za-z=>]", ""); }
             string[] afterPrompts = sofar.Split("ll) : ")[1..];
-            if (afterPrompts.Any(part => !part.StartsWith(char.ToUpper(key))))
+            if (afterPrompts.Any(part => !part.Contains('\n')))
             {
                 process.StandardInput.Write(key);
                 process.StandardInput.Flush();
