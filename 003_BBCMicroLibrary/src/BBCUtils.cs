@@ -313,6 +313,11 @@ namespace BBCMicroLibrary
                 // The file is written as ASCII, so characters outside ASCII, such as the block and
                 // replacement symbols, are written as '?'.
                 StreamWriter streamwriter = new StreamWriter(filestream, Encoding.ASCII);
+                // The file that output went to until now is closed, so its handle is released
+                if (outputRedirectedToTextFile)
+                {
+                    Console.Out.Dispose();
+                }
                 Console.SetOut(streamwriter);
                 streamwriter.AutoFlush = true;
                 currentlyOpenOutputFile = outputFilePath;
@@ -470,6 +475,11 @@ namespace BBCMicroLibrary
             // Redirect standard output stream to standard output
             // Note ldb, which is output-file format agnostic, checks the contents of outputRedirectedToTextFile to determine if the encoding of the hex dump is "code page 437" (when false) or
             // Unicode (when true), and did so to support writing to a text file, but it's usefulness as a debugging tool is really when writing to standard output
+            // The output file, if any, is closed, so its handle is released
+            if (outputRedirectedToTextFile)
+            {
+                Console.Out.Dispose();
+            }
             Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
             currentOutputFileFormat = FileFormat.PlainText;
             // Console output is switched to UTF-8 so the block and control-picture glyphs show up.
@@ -519,8 +529,8 @@ namespace BBCMicroLibrary
         {
             WriteString(line, colour, outputFormat, fork);
             // The line ending is written in plain-text mode, so it goes inside any open tag and
-            // does not open a new span.
-            WriteString("\r\n", colour, FileFormat.PlainText, fork);
+            // does not open a new span; a forked line is ended on stderr below.
+            WriteString("\r\n", colour, FileFormat.PlainText);
             FlushStringBuilder();
             // It can be useful to have the output to both the file and the console e.g. if a large disk image is being run against both the file
             // and user can see output on console. The primary exception is listing of files found in disk images, which is dealt with
@@ -666,6 +676,8 @@ namespace BBCMicroLibrary
             inputDirectoryOnly = Path.GetDirectoryName(inputFilePath) ?? @".\";
             try
             {
+                // A relative folder, or none, is taken from the current folder, so it has a parent to search in
+                inputDirectoryOnly = Path.GetDirectoryName(Path.GetFullPath(inputFilePath ?? "")) ?? inputDirectoryOnly;
                 // Enumerate the first, and only the first, folder that matches any paths, including within ../folder - i.e. are there files at the right level?
                 EnumerationOptions enumerationOptionsForDirectories = new EnumerationOptions { IgnoreInaccessible = true, RecurseSubdirectories = false };
                 // Find the highest level folder we want to match against
@@ -931,7 +943,7 @@ namespace BBCMicroLibrary
         {
             // Hyphens become non-breaking hyphens, and the visible control pictures are mapped to
             // display glyphs so that listings keep their column widths.
-            return inputString.Replace("<", "&lt;").Replace(">", "&gt;").Replace("-", "&#8209;").Replace("'", "&apos;").Replace("\"", "&quot;").Replace("␈", "&#x2408;").Replace("␊", "&#x21B4;").Replace("␌", "&#x240C;").Replace("␍", "&#x240D;").Replace("␣", "&#x2591;").Replace("␡", "&#x2421;").Replace("�", "&#x2426;").Replace("\0", "&#x2400;");
+            return inputString.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("-", "&#8209;").Replace("'", "&apos;").Replace("\"", "&quot;").Replace("␈", "&#x2408;").Replace("␊", "&#x21B4;").Replace("␌", "&#x240C;").Replace("␍", "&#x240D;").Replace("␣", "&#x2591;").Replace("␡", "&#x2421;").Replace("�", "&#x2426;").Replace("\0", "&#x2400;");
         }
 
         public static void WriteHtmlHeader(string documentTitle)
@@ -1969,11 +1981,8 @@ namespace BBCMicroLibrary
             {
                 rawDiskNameBytes = ReplaceIllegalBytesWithOtherCharacter(rawDiskNameBytes, replacementCharacter);
             }
+            // The title is escaped for HTML where it is written, like all other text
             diskTitle = Encoding.Latin1.GetString(rawDiskNameBytes, 0, 12);
-            if (outputFormat == FileFormat.HTML)
-            {
-                diskTitle = ReplaceHtmlEntities(diskTitle);
-            }
             // If the user wants smarter output for sector dumps on catalogue sectors
             if (dumpCatalogSectors)
             {
@@ -2060,7 +2069,7 @@ namespace BBCMicroLibrary
                 {
                     BBCFiles[numFiles] = new BBCFileInfo(side, directory, filename, locked, loadAddress16Bit, executionAddress16Bit, fileLength16Bit, startSector10Bits, offsetInDiskImage);
                     // Prepare a string version of a file reference for output
-                    string fileString = string.Format($"{BBCFiles[numFiles].directory,1}.{BBCFiles[numFiles].fileName,-7} {BBCFiles[numFiles].lockStatus,1}");
+                    string fileString = $"{BBCFiles[numFiles].directory,1}.{BBCFiles[numFiles].fileName,-7} {BBCFiles[numFiles].lockStatus,1}";
                     // Files in the $ directory go to the front of the list
                     if (directory == "$")
                     {

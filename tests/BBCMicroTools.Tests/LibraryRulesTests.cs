@@ -55,6 +55,28 @@ public sealed class LibraryRulesTests : IDisposable
         Assert.Equal(expected, decision);
     }
 
+    [Fact]
+    public void AnInputInTheCurrentFolderOrUnderARelativeFolderIsFound()
+    {
+        string name = Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(name);
+        File.WriteAllText(Path.Combine(name, "prog.bbc"), "");
+        File.WriteAllText(name + ".bbc", "");
+        try
+        {
+            string[] underFolder = BBCUtils.GetInputFileList(Path.Combine(name, "*.bbc"), FileFormat.PlainText, false, out _, out _, out _);
+            string[] plainName = BBCUtils.GetInputFileList(name + ".bbc", FileFormat.PlainText, false, out _, out _, out _);
+
+            Assert.Equal([Path.GetFullPath(Path.Combine(name, "prog.bbc"))], underFolder);
+            Assert.Equal([Path.GetFullPath(name + ".bbc")], plainName);
+        }
+        finally
+        {
+            Directory.Delete(name, true);
+            File.Delete(name + ".bbc");
+        }
+    }
+
     [Theory]
     [InlineData("out/*.html", FileFormat.HTML, "out/a.bbc.html")]
     [InlineData("out/list.htm", FileFormat.HTML, "out/list.html")]
