@@ -248,12 +248,11 @@ internal class Program
 					string exportedFileNameAndPath = Path.Join(outputFileFolder, ToExportFileName(prefix + fileInfo.fileName.Trim()));
 					int exportedLengthRedundant = ExportFile(nextInputDiskImageFilePath ?? "", exportedFileNameAndPath, numSides, fileInfo.side, fileInfo.fileStartSector, fileInfo.fileLength,
 															  ref promptBeforeOverwriting);
-					// The .INF file is written even when the overwrite prompt was declined and the
-					// export returned -1, so an existing .INF can be replaced while its data file
-					// is kept.
-					CreateMatchingInfoFile(exportedFileNameAndPath, fileInfo);
+					// The .INF file is written only with its data file, so a declined overwrite
+					// keeps both as they were.
 					if (exportedLengthRedundant >= 0)
 					{
+						CreateMatchingInfoFile(exportedFileNameAndPath, fileInfo);
 						numFilesExported++;
 					}
 					exportedFiles.Add($"{(exportedLengthRedundant >= 0 ? "Exported" : "Skipped exporting")} :{drive}.{fileInfo.directory}.{fileInfo.fileName} to {exportedFileNameAndPath}");

@@ -100,12 +100,14 @@ public class ReadDiskImageTests
         using var run = new ToolRun();
         run.Write("disk.ssd", Side("DISK", 0, 0, 4, new DfsFile("HELLO", '$', 0x1900, 0x1900, Hello, 2)));
         run.Write("0_$.HELLO", Bytes("KEEP ME"));
+        run.Write("0_$.HELLO.INF", Bytes("$.HELLO 000000 000000 000007\n"));
 
         var result = run.RunAnswering('N', ToolRun.ReadDiskImage, "--export=HELLO", "disk.ssd");
 
         Assert.Equal(0, result.ExitCode);
         Assert.Contains("Skipped exporting :0.$.HELLO", result.Out);
         Assert.Equal("KEEP ME", run.ReadText("0_$.HELLO"));
+        Assert.Equal("$.HELLO 000000 000000 000007\n", run.ReadText("0_$.HELLO.INF"));
     }
 
     [Fact]
