@@ -347,11 +347,11 @@ class Program
                         break;
                     }
                 }
-                else if (arg.StartsWith('/') || (arg.StartsWith('-') && !arg.StartsWith("--")))
+                else if ((arg.StartsWith('/') && arg.LastIndexOf('/') == 0) || (arg.StartsWith('-') && !arg.StartsWith("--")))
                 {
                     // Single-letter options can be combined after one '/' or '-', for example
-                    // "-sn". rest[1..] drops that leading character, so a lone "-" checks an empty
-                    // string.
+                    // "-sn"; a '/' with another '/' after it starts an absolute path. rest[1..]
+                    // drops that leading character, so a lone "-" checks an empty string.
                     const string allowedLowercaseLetters = "abenors";
                     string rest = arg;
                     if (!BBCUtils.OnlyContainsAllowedLetters(allowedLowercaseLetters, rest[1..]))

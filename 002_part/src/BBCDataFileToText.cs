@@ -327,10 +327,11 @@ class BBCDataFileToText
                         break;
                     }
                 }
-                else if (argument.StartsWith('/') || (argument.StartsWith('-') && !argument.StartsWith("--")))
+                else if ((argument.StartsWith('/') && argument.LastIndexOf('/') == 0) || (argument.StartsWith('-') && !argument.StartsWith("--")))
                 {
                     // Not a long form qualifier, individual qualifier letters can be used singly or concatenated, e.g.
-                    // /r /s or /rs, which are equivalent to --recursive --suppress-line-numbers
+                    // /r /s or /rs, which are equivalent to --recursive --suppress-line-numbers; a '/' with another '/'
+                    // after it starts an absolute path
                     // All individual (short hand form) qualifiers contain just the qualifier letter
                     const string allowedIndividualQualifiers = "abenorsx";
                     // argument[1..] drops only the leading '/' or '-', so "/rs" checks "rs"; a

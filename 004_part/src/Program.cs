@@ -607,11 +607,11 @@ internal class Program
 					break;
 				}
 			}
-			else if (arg.StartsWith('/') || (arg.StartsWith('-') && !arg.StartsWith("--")))
+			else if ((arg.StartsWith('/') && arg.LastIndexOf('/') == 0) || (arg.StartsWith('-') && !arg.StartsWith("--")))
 			{
 				// Several short switches can share one argument, so "/dfr" sets dump, fpos and
-				// recurse. Any 'h' in an otherwise invalid group brings up help instead of an
-				// error.
+				// recurse; a '/' with another '/' after it starts an absolute path. Any 'h' in an
+				// otherwise invalid group brings up help instead of an error.
 				string switchesAllowed = "cdfior";
 				if (!BBCUtils.OnlyContainsAllowedLetters(switchesAllowed, arg[1..(arg.Length)]))
 				{

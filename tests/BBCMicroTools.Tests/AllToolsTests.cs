@@ -37,6 +37,23 @@ public class AllToolsTests
         Assert.Contains(reason, result.Err);
     }
 
+    [Theory]
+    [InlineData(ToolRun.BasicToText, "prog.bbc", "   10 END")]
+    [InlineData(ToolRun.DataFileToText, "scores", "    1:    Int:            5")]
+    [InlineData(ToolRun.ReadDiskImage, "disk.ssd", "DISK         (00)")]
+    public void AbsoluteInputAndOutputPathsAreReadAsPaths(string tool, string input, string listed)
+    {
+        using var run = new ToolRun();
+        run.Write("prog.bbc", Acorn((10, "\xe0")));
+        run.Write("scores", Data(5));
+        run.Write("disk.ssd", Side("DISK", 0, 0, 2));
+
+        var result = run.Run(tool, Path.Combine(run.Folder, input), Path.Combine(run.Folder, "out.txt"));
+
+        Assert.Equal(0, result.ExitCode);
+        Assert.Contains(listed, run.ReadText("out.txt"));
+    }
+
     [Fact]
     public void OpenInBrowserHandsTheOutputFilesToTheBrowserStart()
     {
