@@ -113,16 +113,7 @@ class Program
                         // zero length files break so ignore silently
                         inputFilesIgnored++;
                         BBCUtils.WriteLine($"BBCBasicToText: Zero length file ignored: {inputFilePathCandidate}", BBCUtils.exclusionDetailColour, outputFormat);
-                        if (outputFormat == FileFormat.Html && beginHtmlOrBBCodeOutput && filesFound > 1)
-                        {
-                            BBCUtils.WriteHtmlBodyEnd();
-                        }
-
-                        if (outputFormat == FileFormat.BBCode && beginHtmlOrBBCodeOutput && filesFound > 1)
-                        {
-                            BBCUtils.WriteBBCodeBodyEnd();
-                        }
-
+                        // The finally block below ends the HTML or BBCode body.
                         continue;
                     }
 
