@@ -32,7 +32,7 @@ class Program
                                 out recurseSubdirectoriesForWildcards,
                                 out promptBeforeOverwriting, out openInBrowser, out exclusionList, out errorMessageDetail),
             errorMessageDetail, ShowHelp, false);
-        var inputFileList = BBCUtils.GetInputFileList(inputFilePath, FileFormat.Auto, recurseSubdirectoriesForWildcards,
+        var inputFileList = BBCUtils.GetInputFileList(inputFilePath, FileFormat.PlainText, recurseSubdirectoriesForWildcards,
                                                         out string validatedInputPath, out string wildcard, out string anyBaseFolderName);
         int inputFilesProcessed = 0, inputFilesIgnored = 0, inputFilesExcluded = 0, outputFilesCreated = 0;
         int filesFound = inputFileList.Length;
@@ -59,7 +59,7 @@ class Program
             string inputFileExtension = Path.GetExtension(inputFilePathCandidate);
             // .html/.htm and .txt inputs are skipped, so output from an earlier run in the same
             // folder is not fed back in as input under a wildcard.
-            if (FileFormat.Html == BBCUtils.GetFileFormatFromExtension(inputFilePathCandidate)
+            if (FileFormat.HTML == BBCUtils.GetFileFormatFromExtension(inputFilePathCandidate)
                 || inputFileExtension.Equals(".txt", StringComparison.InvariantCultureIgnoreCase))
             {
                 inputFilesIgnored++;
@@ -87,12 +87,12 @@ class Program
                     // A declined or cancelled overwrite counts the file as ignored and produces
                     // nothing.
                     case FileCreationResult.UserCancelled:
-                    case FileCreationResult.OverwriteNotGranted:
+                    case FileCreationResult.DoNotOverwrite:
                         inputFilesIgnored++;
                         continue;
                     
                     // A force answer turns prompting off for all remaining files.
-                    case FileCreationResult.ForceOverwrite:
+                    case FileCreationResult.OverwriteAll:
                         promptBeforeOverwriting = false;
                         break;
 
@@ -121,8 +121,8 @@ class Program
                     // fit.
                     int fileLength = (int)br.BaseStream.Length;
                     int nextInputPosition = 0;
-                    BasicFileFormat detectedBasicDialect = BasicFileFormat.Unknown;
-                    // Files of 3 bytes or fewer are not parsed. The dialect stays Unknown, so no
+                    BasicFileFormat detectedBasicDialect = BasicFileFormat.Invalid;
+                    // Files of 3 bytes or fewer are not parsed. The dialect stays Invalid, so no
                     // success line is written, yet the file is still counted in
                     // outputFilesCreated.
                     if (fileLength > 3)
@@ -140,7 +140,7 @@ class Program
                     }
 
                     // Trailing data is only dumped when the program itself was recognised.
-                    if (detectedBasicDialect != BasicFileFormat.Unknown)
+                    if (detectedBasicDialect != BasicFileFormat.Invalid)
                     {
                         // Support for float variables.
                         // Check if text exists past the end of the program as defined by the length in the file.
@@ -153,10 +153,10 @@ class Program
                             int remainingDataLength = (int)(br.BaseStream.Length - nextInputPosition);
                             if (remainingDataLength > 0) {
                                 byte[] floatingPointVariablesStorage = br.ReadBytes(remainingDataLength);
-                                BBCUtils.WriteLine($"Found {floatingPointVariablesStorage.Length} bytes of data past end of BASIC program", BBCUtils.informationalColour, outputFormat, OutputFork.NumberedOutput);
+                                BBCUtils.WriteLine($"Found {floatingPointVariablesStorage.Length} bytes of data past end of BASIC program", BBCUtils.informationalColour, outputFormat, OutputFork.SingleOutput);
                                 // The same 32 passed to the program reader is used here.
                                 BBCUtils.WriteByteArrayInBasicProgramAstEscapedString(outputFormat, 32, ref floatingPointVariablesStorage);
-                                BBCUtils.WriteLine("", BBCUtils.informationalColour, outputFormat, OutputFork.NumberedOutput);
+                                BBCUtils.WriteLine("", BBCUtils.informationalColour, outputFormat, OutputFork.SingleOutput);
                             }
                         }
                         catch (EndOfStreamException)
@@ -198,7 +198,7 @@ class Program
                     // zero-length case.
                     switch (outputFormat)
                     {
-                        case FileFormat.Html:
+                        case FileFormat.HTML:
                             BBCUtils.WriteHtmlBodyEnd();
                             break;
 
@@ -242,27 +242,27 @@ class Program
                             out bool suppressLineNumbers, out bool escapeControlCodes, out IndentStyle indentStyle, out bool recurseSubdirectoriesForWildcards,
                             out bool promptBeforeOverwriting, out bool openOutputFilesInBrowser, out string[] exclusionSubstringList, out string errorMessageDetail)
     {
-        // Stays Acceptable unless a later check sets BadCommandLine, or becomes
-        // AcceptableWithWildcard when a path contains a wildcard.
-        ArgumentValidity argResult = ArgumentValidity.Acceptable;;
+        // Stays Valid unless a later check sets Invalid, or becomes ValidWithWildcards when a
+        // path contains a wildcard.
+        ArgumentValidity argResult = ArgumentValidity.Valid;
         inputFilePath = "";
         outputFilePath = "";
         suppressLineNumbers = false;
-        indentStyle = IndentStyle.BbcBasic;
+        indentStyle = IndentStyle.BBCForWindows;
         // Escaping is on by default, and it is forced back on further down whenever there is no
         // output file.
         escapeControlCodes = true;
         recurseSubdirectoriesForWildcards = false;    // For wildcard input files, do not recurse into subfolders unless requested.
         openOutputFilesInBrowser = false;
         promptBeforeOverwriting = true;            // Default is to prompt before overwriting so use --force to disable.
-        outputFormat = FileFormat.Auto;
+        outputFormat = FileFormat.PlainText;
         exclusionSubstringList = Array.Empty<string>();
         errorMessageDetail = "";
 
         if (args.Length < 1)
         {
             errorMessageDetail = "Please specify the input file, which can use wildcards, to BBCBasicToText.";
-            argResult = ArgumentValidity.BadCommandLine;
+            argResult = ArgumentValidity.Invalid;
         }
         else
         {
@@ -285,7 +285,7 @@ class Program
                     }
                     if (arg.StartsWith("--noindent", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        indentStyle = IndentStyle.NoIndent;
+                        indentStyle = IndentStyle.None;
                         continue;
                     }
                     // "--recursive", "--help" and "--acorn-basic2-indent" must match exactly,
@@ -322,19 +322,19 @@ class Program
                     if (String.Compare(arg, "--help", StringComparison.InvariantCultureIgnoreCase) == 0)
                     {
                         errorMessageDetail = "Displaying help";
-                        argResult = ArgumentValidity.BadCommandLine;
+                        argResult = ArgumentValidity.Invalid;
                         break;
                     }
                     if (String.Compare(arg, "--acorn-basic2-indent", StringComparison.InvariantCultureIgnoreCase) == 0)
                     {
-                        indentStyle = IndentStyle.AcornBasics1and2;
+                        indentStyle = IndentStyle.BBCOriginal;
                         continue;
                     }
                     else
                     {
                         // Any other "--" argument ends parsing with an error.
                         errorMessageDetail = "Unrecognized qualifier, " + arg;
-                        argResult = ArgumentValidity.BadCommandLine;
+                        argResult = ArgumentValidity.Invalid;
                         break;
                     }
                 }
@@ -352,7 +352,7 @@ class Program
                         // message is then turned into a help request.
                         if (arg.Contains('h', StringComparison.InvariantCultureIgnoreCase))
                             errorMessageDetail = "Displaying help";
-                        argResult = ArgumentValidity.BadCommandLine;
+                        argResult = ArgumentValidity.Invalid;
                         break;
                     }
                     if (arg.Contains('b', StringComparison.InvariantCultureIgnoreCase))
@@ -362,17 +362,17 @@ class Program
                     if (arg.Contains('n', StringComparison.InvariantCultureIgnoreCase) && arg.Contains('w', StringComparison.InvariantCultureIgnoreCase))
                     {
                         errorMessageDetail = $"Options '{arg}' contain both 'w' and 'n' for indentantion, which is contradictory";
-                        argResult = ArgumentValidity.BadCommandLine;
+                        argResult = ArgumentValidity.Invalid;
                         break;
                     }
                     // 'n' wins over 'a' when both appear in the same argument.
                     if (arg.Contains('n', StringComparison.InvariantCultureIgnoreCase))
                     {
-                        indentStyle = IndentStyle.NoIndent;
+                        indentStyle = IndentStyle.None;
                     }
                     else if (arg.Contains('a', StringComparison.InvariantCultureIgnoreCase))
                     {
-                        indentStyle = IndentStyle.AcornBasics1and2;
+                        indentStyle = IndentStyle.BBCOriginal;
                     }
                     // These flags are OR-ed, so several option arguments add up and later ones
                     // never clear earlier ones.
@@ -387,7 +387,7 @@ class Program
                     string defaultFolder = Directory.GetCurrentDirectory();
                     // Paths are resolved against the current directory.
                     FilePathValidity argFileValidity = BBCUtils.ValidateFile(arg ?? "", out string validatedFilePath, defaultFolder);
-                    if (argFileValidity == FilePathValidity.Valid || argFileValidity == FilePathValidity.WildcardFound)
+                    if (argFileValidity == FilePathValidity.Exists || argFileValidity == FilePathValidity.Wildcard)
                     {
                         // We have valid syntax, now check overwriting for wildcards...
                         if (inputFilePath == "")
@@ -401,13 +401,13 @@ class Program
                         else
                         {
                             errorMessageDetail = "Too many arguments: " + arg;
-                            argResult = ArgumentValidity.BadCommandLine;
+                            argResult = ArgumentValidity.Invalid;
                             break;
                         }
                         // A wildcard in either path marks the whole command line as
                         // wildcard-based.
-                        if (argFileValidity == FilePathValidity.WildcardFound)
-                            argResult = ArgumentValidity.AcceptableWithWildcard;
+                        if (argFileValidity == FilePathValidity.Wildcard)
+                            argResult = ArgumentValidity.ValidWithWildcards;
                     }
                     else
                     {
@@ -415,7 +415,7 @@ class Program
                         if (inputFilePath == "")
                         {
                             errorMessageDetail = "Input file path " + arg + " does not exist or is inaccesible";
-                            argResult = ArgumentValidity.BadCommandLine;
+                            argResult = ArgumentValidity.Invalid;
                             break;
                         }
                         else
@@ -427,7 +427,7 @@ class Program
                                 // A missing output file is accepted because it will be created.
                                 // Other invalid output paths only set a message and do not change
                                 // argResult.
-                                if (argFileValidity != FilePathValidity.NonexistentFile)
+                                if (argFileValidity != FilePathValidity.DoesNotExist)
                                 {
                                     errorMessageDetail = "File path " + arg + " has valid syntax but may be nonexistent or inaccesible";
                                 }
@@ -449,7 +449,7 @@ class Program
                     {
                             errorMessageDetail = "The output file extension cannot contain wildcards to avoid the posibility of overwriting the input files.\n" +
                                                  "The output file name part can be a wildcard, e.g. *.html would append .html to the input file name for the output.";
-                            argResult = ArgumentValidity.BadCommandLine;
+                            argResult = ArgumentValidity.Invalid;
                             break;
                     }
 
@@ -458,7 +458,7 @@ class Program
                     if ((outputFileName.Contains('*') && outputFileName.Length > 1) || outputFileName.Contains('?'))
                     {
                             errorMessageDetail = "Wildcard output must be of the form *.<extension> where <extension> contains no wildcards, for example *.html";
-                            argResult = ArgumentValidity.BadCommandLine;
+                            argResult = ArgumentValidity.Invalid;
                             break;
                     }
                 }

@@ -29,7 +29,7 @@ class BBCDataFileToText
                                                               new BBCUtils.ShowHelpDelegate(ShowHelp));
 
         // Program variables
-        string[] inputFileList = BBCUtils.GetInputFileList(inputFilePath, FileFormat.Unknown, recurseSubdirectoriesForWildcards, out string _, out string? inputFileSpec, out string __);
+        string[] inputFileList = BBCUtils.GetInputFileList(inputFilePath, FileFormat.PlainText, recurseSubdirectoriesForWildcards, out string _, out string? inputFileSpec, out string __);
 
         // Counters for output statistics
         int totalInputFiles = 0;
@@ -87,15 +87,15 @@ class BBCDataFileToText
                 outputFileName = BBCUtils.GenerateSafeOutputFileNameAndExtensionFromWildcard(outputFilePath ?? ".\\", inputFileNamePart, outputFormat, out _,
                                                                    out outputFileNeedsToBeCreated);
                 string fileAlreadyExistsMessage = "Skipping " + inputFileNamePart + " to avoid overwriting existing output file.";
-                FileCreationResult checkResult = BBCUtils.OpenOutputFileWithOverwriteChecking(promptBeforeOverwriting, outputFileName, outputFormat, "Output file", fileAlreadyExistsMessage, FailureAction.ThrowException);
+                FileCreationResult checkResult = BBCUtils.OpenOutputFileWithOverwriteChecking(promptBeforeOverwriting, outputFileName, outputFormat, "Output file", fileAlreadyExistsMessage, FailureAction.Continue);
                 // A "No" answer or a refusal to overwrite counts as ignored, and no output is
                 // produced for that file.
-                if (FileCreationResult.ChoseNoSkipFile == checkResult || FileCreationResult.FileAlreadyExistsSoSkip == checkResult)
+                if (FileCreationResult.DoNotOverwrite == checkResult)
                 {
                     totalFilesIgnored++;
                     continue;
                 }
-                else if (FileCreationResult.ForceOverwrite == checkResult)
+                else if (FileCreationResult.OverwriteAll == checkResult)
                 {
                     // Stop prompting and overwrite the remaining output files
                     promptBeforeOverwriting = false;
@@ -244,7 +244,7 @@ class BBCDataFileToText
         promptBeforeOverwriting = true;
         hexDump = false;
         asciiDump = false;
-        outputFormat = FileFormat.Unknown;
+        outputFormat = FileFormat.PlainText;
         exclusionSubstringList = Array.Empty<string>();
         errorMessageDetail = "";
 
@@ -371,7 +371,7 @@ class BBCDataFileToText
                     // Not an individual letter argument, one way or another it must be an input or output file, check that it exists or the path is valid
                     string currentFolder = Directory.GetCurrentDirectory();
                     FilePathValidity pathValidity = BBCUtils.ValidateFile((argument ?? ""), out string fullPath, currentFolder, "");
-                    if (pathValidity == FilePathValidity.FileExists || pathValidity == FilePathValidity.WildCardSpecified)
+                    if (pathValidity == FilePathValidity.Exists || pathValidity == FilePathValidity.Wildcard)
                     {
                         // File exists, how shall we treat it, and can we have too many
                         if (inputFilePath == "")
@@ -390,9 +390,9 @@ class BBCDataFileToText
                         }
 
                         // Willcard file found
-                        if (pathValidity == FilePathValidity.WildCardSpecified)
+                        if (pathValidity == FilePathValidity.Wildcard)
                         {
-                            argumentValidity = ArgumentValidity.Wildcard;
+                            argumentValidity = ArgumentValidity.ValidWithWildcards;
                         }
                     }
                     else
@@ -408,7 +408,7 @@ class BBCDataFileToText
                         else if (outputFilePath == "")
                         {
                             // Input file exists and valid, but output file doesn't exist
-                            if (pathValidity != FilePathValidity.ValidButNoFileAccess)
+                            if (pathValidity != FilePathValidity.DoesNotExist)
                             {
                                 errorMessageDetail = "File path " + argument + " has valid syntax but may be nonexistent or inaccesible";
                             }

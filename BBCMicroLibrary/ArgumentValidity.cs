@@ -12,13 +12,5 @@ public enum ArgumentValidity
     /// <summary>An argument was not recognised as valid for this tool</summary>
     UnkownArgument,
     /// <summary>This tool takes a certain amount of arguments and an extra one was provided</summary>
-    TooManyArguments,
-    // The tools and the library name the same values differently; these aliases join them.
-    AskedForHelp = Invalid,
-    BadCommandLine = Invalid,
-    ErrorInvalid = Invalid,
-    Acceptable = Valid,
-    AcceptableWithWildcard = ValidWithWildcards,
-    Wildcard = ValidWithWildcards,
-    ValidButWildcarded = ValidWithWildcards
+    TooManyArguments
 }

@@ -207,7 +207,7 @@ namespace BBCMicroLibrary
 
         public static void CheckArgParseResultsAndSaveEnvironment(ArgumentValidity argParseResult, string errorMessageDetail, ShowHelpDelegate displayHelpMethod, bool suppressProcessExit = false)
         {
-            if (argParseResult == ArgumentValidity.AskedForHelp || argParseResult == ArgumentValidity.TooManyArguments)
+            if (argParseResult == ArgumentValidity.Invalid || argParseResult == ArgumentValidity.TooManyArguments)
             {
                 // Display the help message
                 displayHelpMethod();
@@ -2157,7 +2157,7 @@ namespace BBCMicroLibrary
             byte[] fileContents = br.ReadBytes(length_of_file);
             int fileSize = fileContents.Length;
             // Default to a single sided disk image - note that these are all sided the right way up so there is no code to test for the 'upside-down' bit e.g. like there is for MOD objects
-            int numSides = (diskType == DiskType.SingleSide) ? 1 : 2;
+            int numSides = (diskType == DiskType.SSD) ? 1 : 2;
             // Check that the file is at least as big as the number requested by the user
             if ((numTracks * SectorsPerTrack * BytesPerSector) > fileSize)
             {

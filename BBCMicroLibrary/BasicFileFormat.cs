@@ -15,7 +15,5 @@ public enum BasicFileFormat
     /// this format, I decided to not implement it and check instead for special lines at the start of the 
     /// code that indicate that the source is a windows basic file without line numbers embedded in the file.
     /// </summary> 
-    WindowsOrSDLWithoutLineNumbers,
-    /// <summary>The name BBCBasicToText uses for Invalid</summary>
-    Unknown = Invalid
+    WindowsOrSDLWithoutLineNumbers 
 }

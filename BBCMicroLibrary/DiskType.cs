@@ -6,7 +6,5 @@ public enum DiskType
     /// <summary>
     /// SSD comes first, so it is the default for an unset DiskType.
     /// </summary>
-    SSD, DSD,
-    // The names BBCReadDiskImage and DumpDiskImage use for the values above
-    Ssd = SSD, SingleSide = SSD, Dsd = DSD
+    SSD, DSD
 }

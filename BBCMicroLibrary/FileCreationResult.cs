@@ -14,12 +14,5 @@ public enum FileCreationResult
     UsingConsole,
     Failure,
     /// <summary>Never returned by the library, whose Escape at the prompt exits instead</summary>
-    UserCancelled,
-    // The names the tools use for the values above
-    ForceOverwrite = OverwriteAll,
-    Overwriting = OverwriteAll,
-    OverwriteNotGranted = DoNotOverwrite,
-    ChoseNoSkipFile = DoNotOverwrite,
-    FileAlreadyExistsSoSkip = DoNotOverwrite,
-    ResidentOutputFileOpenElsewhere = DoNotOverwrite
+    UserCancelled
 }

@@ -8,10 +8,5 @@ public enum FileFormat
     /// </summary>
     PlainText, 
     HTML, 
-    BBCode,
-    // The names the tools use for the values above
-    Html = HTML,
-    Auto = PlainText,
-    Text = PlainText,
-    Unknown = PlainText
+    BBCode 
 }

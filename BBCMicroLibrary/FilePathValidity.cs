@@ -14,15 +14,5 @@ public enum FilePathValidity
     /// <summary>You do not have permission to access this file</summary>
     NoPermission, 
     /// <summary>An argument was not recognised as valid for this tool</summary>
-    BadArgument,
-    // The names the tools use for the values above
-    Valid = Exists,
-    FileExists = Exists,
-    PathValidAndWildcardless = Exists,
-    WildcardFound = Wildcard,
-    WildCardSpecified = Wildcard,
-    PathValidAndWildcarded = Wildcard,
-    NonexistentFile = DoesNotExist,
-    ValidButNoFileAccess = DoesNotExist,
-    PathNonWildcardlessButValidSyntax = DoesNotExist
+    BadArgument
 }

@@ -8,9 +8,5 @@ public enum IndentStyle
     /// <summary>Original BBC Micro method of adding indents</summary>
     BBCOriginal, 
     /// <summary>BBC BASIC for windows/SDL method of adding indents</summary>
-    BBCForWindows,
-    // The names BBCBasicToText uses for the values above
-    BbcBasic = BBCForWindows,
-    AcornBasics1and2 = BBCOriginal,
-    NoIndent = None
+    BBCForWindows
 }

@@ -6,8 +6,5 @@ public enum OutputFork
     /// <summary>Output only to STDOUT, even verbose/debug output and errors are sent here if they are output.</summary>
     SingleOutput, 
     /// <summary>Output showing the status of compilation etc. is in `Tool.Output`, and is sent to STDOUT, errors are in `Tool.ErrorOutput` and are sent to STDERR. </summary>
-    ForkToStderr,
-    // The names the tools use for SingleOutput
-    NumberedOutput = SingleOutput,
-    ToFile = SingleOutput
+    ForkToStderr
 }

@@ -25,7 +25,7 @@ internal class Program
 																out openOutputFilesInBrowser, out showInfo, out errorMessageDetail);
 		BBCUtils.CheckArgParseResultsAndSaveEnvironment(argumentValidity, errorMessageDetail, ShowHelp, false);
 		string multiFileName, drive, thisOutputFile;
-		string[] inputFileArray = BBCUtils.GetInputFileList(inputFilePath, FileFormat.Text, recurseSubdirectoriesForWildcards, out drive, out multiFileName, out thisOutputFile);
+		string[] inputFileArray = BBCUtils.GetInputFileList(inputFilePath, FileFormat.PlainText, recurseSubdirectoriesForWildcards, out drive, out multiFileName, out thisOutputFile);
 	
 		int numFilesProcessed = 0, numFilesIgnoredThisIsNotSSD = 0, numFilesExcluded = 0, numFilesExportsAttempted = 0;
 		int numFilesFound = inputFileArray.Length;
@@ -79,15 +79,15 @@ internal class Program
 						string filenameForMessageIfSkipping = "Skipping " + filenameWithExtension + " to avoid overwriting existing output file.";
 
 						FileCreationResult checkOutputResult = BBCUtils.OpenOutputFileWithOverwriteChecking(promptBeforeOverwriting, outputFileNameForThisInputFile, outputFormat,
-																											"Output file", filenameForMessageIfSkipping, FailureAction.RecordErrorAndContinue);
+																											"Output file", filenameForMessageIfSkipping, FailureAction.Continue);
 						// An output file that cannot be opened is counted with the ignored images,
 						// and the image is skipped without being read.
-						if (checkOutputResult == FileCreationResult.Failure || checkOutputResult == FileCreationResult.ResidentOutputFileOpenElsewhere)
+						if (checkOutputResult == FileCreationResult.Failure || checkOutputResult == FileCreationResult.DoNotOverwrite)
 						{
 							numFilesIgnoredThisIsNotSSD++;
 							continue;
 						}
-						if (checkOutputResult == FileCreationResult.Overwriting)
+						if (checkOutputResult == FileCreationResult.OverwriteAll)
 						{
 							// Once the user chooses to overwrite, later output files are no longer
 							// prompted for, for the rest of the run.
@@ -97,15 +97,15 @@ internal class Program
 					try
 					{
 						BBCUtils.WriteLine("BBCReadDiskImage processing " + nextInputDiskImageFilePath, BBCUtils.informationalColour, outputFormat);
-						DiskType diskType = DiskType.Dsd;
+						DiskType diskType = DiskType.DSD;
 						// Only the three characters after the dot are checked, so ".ssd" in any
 						// case gives a single-sided image; every other accepted extension, which
 						// by this point can only be ".dsd", reads as double-sided.
 						if (extensionIncludingDot.Length > 3 && extensionIncludingDot.Substring(1,3).Contains("SSD", StringComparison.InvariantCultureIgnoreCase))
 						{
-							diskType = DiskType.Ssd;
+							diskType = DiskType.SSD;
 						}
-						int numSidesOnDisk = diskType == DiskType.Ssd ? 1 : 2;
+						int numSidesOnDisk = diskType == DiskType.SSD ? 1 : 2;
 						BBCFileInfo[] fileInfoList = Array.Empty<BBCFileInfo>();
 						// --side is -1 for both sides, else 0 or 1. For -1 on a .ssd this runs
 						// from side 0 to side 0, and on a .dsd from side 0 to side 1; an explicit
@@ -151,7 +151,7 @@ internal class Program
 							}
 							if (diskDump)
 							{
-								BBCUtils.WriteLine("Loading Disk Image " + filenameWithExtension, BBCUtils.informationalColour, outputFormat, OutputFork.ToFile);
+								BBCUtils.WriteLine("Loading Disk Image " + filenameWithExtension, BBCUtils.informationalColour, outputFormat, OutputFork.SingleOutput);
 								BBCUtils.DumpDiskImage(reader, currentInputFile ?? "", diskType, 80, diskTitleBytes, outputFormat);
 							}
 							BBCUtils.WriteLine("BBCReadDiskImage Success: " + nextInputDiskImageFilePath, BBCUtils.informationalColour, outputFormat);
@@ -182,7 +182,7 @@ internal class Program
 						{
 							switch (outputFormat)
 							{
-								case FileFormat.Html:
+								case FileFormat.HTML:
 									BBCUtils.WriteHtmlBodyEnd();
 									break;
 
@@ -283,14 +283,14 @@ internal class Program
 		{
 			// The fields are laid out like *INFO: load, exec and length as six hex digits and the
 			// start sector as three.
-			BBCUtils.WriteString($"{fileInfo.directory}.{fileInfo.fileName,-11}{fileInfo.lockStatus}  {fileInfo.loadAddress:X6} {fileInfo.executionAddress:X6} {fileInfo.fileLength:X6} {fileInfo.fileStartSector:X3}", BBCUtils.highlightColour, outputFormat, OutputFork.ToFile);
+			BBCUtils.WriteString($"{fileInfo.directory}.{fileInfo.fileName,-11}{fileInfo.lockStatus}  {fileInfo.loadAddress:X6} {fileInfo.executionAddress:X6} {fileInfo.fileLength:X6} {fileInfo.fileStartSector:X3}", BBCUtils.highlightColour, outputFormat, OutputFork.SingleOutput);
 			if (showFpos)
 			{
-				BBCUtils.WriteLine($" (fpos: {fileInfo.offsetInDiskImage:x6})", BBCUtils.informationalColour, outputFormat, OutputFork.ToFile);
+				BBCUtils.WriteLine($" (fpos: {fileInfo.offsetInDiskImage:x6})", BBCUtils.informationalColour, outputFormat, OutputFork.SingleOutput);
 			}
 			else
 			{
-				BBCUtils.WriteLine("", BBCUtils.highlightColour, outputFormat, OutputFork.ToFile);
+				BBCUtils.WriteLine("", BBCUtils.highlightColour, outputFormat, OutputFork.SingleOutput);
 			}
 		}
 	}
@@ -337,7 +337,7 @@ internal class Program
 				line += padding + $"{itemToDisplay.Substring(2, 7),-7}  {itemToDisplay.Substring(10, 1)}";
 				if (i == numEntries - 1 || ((i + 1) % 2) == 0)
 				{
-					BBCUtils.WriteLine(line, BBCUtils.highlightColour, outputFormat, OutputFork.ToFile);
+					BBCUtils.WriteLine(line, BBCUtils.highlightColour, outputFormat, OutputFork.SingleOutput);
 					line = "";
 					if (i == numEntries - 1)
 					{
@@ -351,10 +351,10 @@ internal class Program
 			{
 				if (line != "")
 				{
-					BBCUtils.WriteLine(line, BBCUtils.highlightColour, outputFormat, OutputFork.ToFile);
+					BBCUtils.WriteLine(line, BBCUtils.highlightColour, outputFormat, OutputFork.SingleOutput);
 					line = "";
 				}
-				BBCUtils.WriteLine("", BBCUtils.highlightColour, outputFormat, OutputFork.ToFile);
+				BBCUtils.WriteLine("", BBCUtils.highlightColour, outputFormat, OutputFork.SingleOutput);
 				// The second loop starts at the first entry outside "$", with its own column
 				// counter, so that group begins in the first column.
 				indexHigest = i;
@@ -370,12 +370,12 @@ internal class Program
 			line += padding + $"{itemToDisplay.Substring(0, 9),-9}  {itemToDisplay.Substring(10, 1)}";
 			if (i == numEntries - 1 || ((k + 1) % 2) == 0)
 			{
-				BBCUtils.WriteLine(line, BBCUtils.highlightColour, outputFormat, OutputFork.ToFile);
+				BBCUtils.WriteLine(line, BBCUtils.highlightColour, outputFormat, OutputFork.SingleOutput);
 				line = "";
 			}
 			k++;
 		}
-		BBCUtils.WriteLine("", BBCUtils.highlightColour, outputFormat, OutputFork.ToFile);
+		BBCUtils.WriteLine("", BBCUtils.highlightColour, outputFormat, OutputFork.SingleOutput);
 	}
 
 	public static int ExportFile(string inputDiskFile, string exportFilePath, int numSides, int side, int startSector, int length, ref bool promptBeforeOverwrite)
@@ -388,7 +388,7 @@ internal class Program
 			BBCUtils.WriteErrorLine("You have chosen NOT to overwrite the existing file " + exportFilePath, ConsoleColor.White);
 			return -1;
 		}
-		if (checkOutputResult == FileCreationResult.Overwriting)
+		if (checkOutputResult == FileCreationResult.OverwriteAll)
 		{
 			promptBeforeOverwrite = false;
 		}
@@ -441,7 +441,7 @@ internal class Program
 		ArgumentValidity argumentValidity = ArgumentValidity.Valid;
 		inputFilePath = "";
 		outputFilePath = "";
-		outputFormat = FileFormat.Text;
+		outputFormat = FileFormat.PlainText;
 		exportFileList = Array.Empty<string>();
 		recurseSubdirectoriesForWildcards = false;
 		side = -1;
@@ -459,7 +459,7 @@ internal class Program
 		if (args.Length < 1)
 		{
 			errorMessageDetail = "Please specify the input file, which can use wildcards, to BBCReadDiskImage.";
-			argumentValidity = ArgumentValidity.ErrorInvalid;
+			argumentValidity = ArgumentValidity.Invalid;
 			return argumentValidity;
 		}
 		// Arguments are handled in order, and the first invalid one stops the parse with its own
@@ -496,7 +496,7 @@ internal class Program
 					else
 					{
 						errorMessageDetail = "Please provide required directory letters, e.g. --directory=$,R . The default is all directories.";
-						argumentValidity = ArgumentValidity.ErrorInvalid;
+						argumentValidity = ArgumentValidity.Invalid;
 						break;
 					}
 				}
@@ -511,7 +511,7 @@ internal class Program
 					else
 					{
 						errorMessageDetail = "Please provide source exclusion strings, e.g. --exclude=.INF,.TXT,.RTF,.DOC*";
-						argumentValidity = ArgumentValidity.ErrorInvalid;
+						argumentValidity = ArgumentValidity.Invalid;
 						break;
 					}
 				}
@@ -526,7 +526,7 @@ internal class Program
 					else
 					{
 						errorMessageDetail = "Please provide one or more items for export, e.g. --export=*GAME1*,GUDGAME";
-						argumentValidity = ArgumentValidity.ErrorInvalid;
+						argumentValidity = ArgumentValidity.Invalid;
 						break;
 					}
 				}
@@ -557,7 +557,7 @@ internal class Program
 					else
 					{
 						errorMessageDetail = "Please provide one or more items for search, e.g. --search=*GAME1*,DEFENDE";
-						argumentValidity = ArgumentValidity.ErrorInvalid;
+						argumentValidity = ArgumentValidity.Invalid;
 						break;
 					}
 				}
@@ -582,7 +582,7 @@ internal class Program
 								{
 									errorMessageDetail = "Valid values for --side are 0, 1, or *, but you used " + arg[7..(arg.Length)];
 								}
-								argumentValidity = ArgumentValidity.ErrorInvalid;
+								argumentValidity = ArgumentValidity.Invalid;
 								break;
 							}
 						}
@@ -590,20 +590,20 @@ internal class Program
 					else
 					{
 						errorMessageDetail = "Valid values for --side are 0, 1, or *";
-						argumentValidity = ArgumentValidity.ErrorInvalid;
+						argumentValidity = ArgumentValidity.Invalid;
 						break;
 					}
 				}
 				else if (String.Compare(arg,"--help", StringComparison.InvariantCultureIgnoreCase) == 0)
 				{
 					errorMessageDetail = "Displaying help";
-					argumentValidity = ArgumentValidity.ErrorInvalid;
+					argumentValidity = ArgumentValidity.Invalid;
 					break;
 				}
 				else
 				{
 					errorMessageDetail = "Unrecognized qualifier, " + arg;
-					argumentValidity = ArgumentValidity.ErrorInvalid;
+					argumentValidity = ArgumentValidity.Invalid;
 					break;
 				}
 			}
@@ -620,7 +620,7 @@ internal class Program
 					{
 						errorMessageDetail = "Displaying help";
 					}
-					argumentValidity = ArgumentValidity.ErrorInvalid;
+					argumentValidity = ArgumentValidity.Invalid;
 					break;
 				}
 
@@ -637,7 +637,7 @@ internal class Program
 				{
 					// we've already got input and output and this is some other arbitrary single file
 					errorMessageDetail = "Too many arguments: " + arg;
-					argumentValidity = ArgumentValidity.ErrorInvalid;
+					argumentValidity = ArgumentValidity.Invalid;
 					break;
 				}
 				string currentDirectory = Directory.GetCurrentDirectory();
@@ -652,7 +652,7 @@ internal class Program
 				}
 
 				FilePathValidity line = BBCUtils.ValidateFile(validityCheckArg??"", out string? fullyQualifiedInputFile, currentDirectory);
-				if (line == FilePathValidity.PathValidAndWildcardless || line == FilePathValidity.PathValidAndWildcarded)
+				if (line == FilePathValidity.Exists || line == FilePathValidity.Wildcard)
 				{
 					// Remember, we've just established this argument doesn't start with '-' or '/'
 					if (inputFilePath == "")
@@ -668,13 +668,13 @@ internal class Program
 						else
 						{
 							errorMessageDetail = "Too many arguments: " + arg;
-							argumentValidity = ArgumentValidity.ErrorInvalid;
+							argumentValidity = ArgumentValidity.Invalid;
 							break;
 						}
 					}
-					if (line == FilePathValidity.PathValidAndWildcarded)
+					if (line == FilePathValidity.Wildcard)
 					{
-						argumentValidity = ArgumentValidity.ValidButWildcarded;
+						argumentValidity = ArgumentValidity.ValidWithWildcards;
 					}
 				}
 				else
@@ -682,7 +682,7 @@ internal class Program
 					if (inputFilePath == "")
 					{
 						errorMessageDetail = "Input file path " + arg + " does not exist or is inaccesible";
-						argumentValidity = ArgumentValidity.ErrorInvalid;
+						argumentValidity = ArgumentValidity.Invalid;
 						break;
 					}
 					else
@@ -691,11 +691,11 @@ internal class Program
 						{
 							// An output path is accepted only when its syntax is valid and the
 							// file does not exist yet; any other invalid path is rejected.
-							if (line != FilePathValidity.PathNonWildcardlessButValidSyntax)
+							if (line != FilePathValidity.DoesNotExist)
 							{
 								// The file didn't exist or is invalid, so we got this far, but it should still fail, and we don't want null reference complaints
 								errorMessageDetail = "File path " + arg + " has valid syntax but may be nonexistent or inaccesible";
-								argumentValidity = ArgumentValidity.ErrorInvalid;
+								argumentValidity = ArgumentValidity.Invalid;
 								break;
 							}
 							else
@@ -716,7 +716,7 @@ internal class Program
 				if (outputFileExtension.EndsWith("sd", StringComparison.InvariantCultureIgnoreCase) || outputFileExtension.Contains('*') || outputFileExtension.Contains('?'))
 				{
 					errorMessageDetail = "The output file extension is not allowed be .ssd or .dsd, and cannot contain wildcards,\nto avoid the posibility of overwriting disk images. The output file name part can be a wildcard, e.g. *.html would append .html to the input file name for the output.";
-					argumentValidity = ArgumentValidity.ErrorInvalid;
+					argumentValidity = ArgumentValidity.Invalid;
 					break;
 				}
 				// A wildcard output name must be exactly "*", which stands for each input file's
@@ -724,7 +724,7 @@ internal class Program
 				if ((outputFileName.Contains('*') && outputFileName.Length > 1) || outputFileName.Contains('?'))
 				{
 					errorMessageDetail = "Wildcard output must be of the form *.<extension> where <extension> contains no wildcards, for example *.html";
-					argumentValidity = ArgumentValidity.ErrorInvalid;
+					argumentValidity = ArgumentValidity.Invalid;
 					break;
 				}
 			}
