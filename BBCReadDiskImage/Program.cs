@@ -1,7 +1,4 @@
-using System.Runtime.ExceptionServices;
 using System.Text;
-using System.Text.Json;
-using System.Xml.Schema;
 using BBCMicroLibrary;
 
 internal class Program
@@ -24,13 +21,13 @@ internal class Program
 																out exclusionSubstringList, out searchSubstringList, out directoryList, out side, out dumpCatalogSectors, out diskDump, out showFpos, out promptBeforeOverwriting,
 																out openOutputFilesInBrowser, out showInfo, out errorMessageDetail);
 		BBCUtils.CheckArgParseResultsAndSaveEnvironment(argumentValidity, errorMessageDetail, ShowHelp, false);
-		string multiFileName, drive, thisOutputFile;
-		string[] inputFileArray = BBCUtils.GetInputFileList(inputFilePath, FileFormat.PlainText, recurseSubdirectoriesForWildcards, out drive, out multiFileName, out thisOutputFile);
+		string multiFileName;
+		string[] inputFileArray = BBCUtils.GetInputFileList(inputFilePath, FileFormat.PlainText, recurseSubdirectoriesForWildcards, out _, out multiFileName, out _);
 	
-		int numFilesProcessed = 0, numFilesIgnoredThisIsNotSSD = 0, numFilesExcluded = 0, numFilesExportsAttempted = 0;
+		int numFilesProcessed = 0, numFilesIgnored = 0, numFilesExcluded = 0, numImagesRead = 0;
 		int numFilesFound = inputFileArray.Length;
 
-		List<string> outputFilesForSearch = new();
+		List<string> outputFilesForBrowser = new();
 
 		BBCUtils.WriteString($"\nBBCReadDiskImage found {numFilesFound} file{(numFilesFound == 1 ? "" : "s")} matching ", BBCUtils.informationalColour, outputFormat);
 		BBCUtils.WriteLine(multiFileName ?? "", BBCUtils.highlightColour, outputFormat);
@@ -41,41 +38,41 @@ internal class Program
 
 		Console.CancelKeyPress += BBCUtils.CtrlCHandler;
 		
-		int numExportedFilesExported = 0;
+		int numFilesExported = 0;
 
 		List<string> exportedFiles = new();
 
 		int numFilesMatchingSearch = 0;
 		List<string> searchMatches = new();
 
-		bool hasChangedOverwriteDecision = false;
+		bool outputIsWildcard = false;
 
 		foreach (string currentInputFile in inputFileArray)
 		{
 			numFilesProcessed++;
-			string nextInputDiskImageFilePath = BBCUtils.SetInputFileInProgress(currentInputFile, numFilesFound, numFilesProcessed);
+			string inputInProgress = BBCUtils.SetInputFileInProgress(currentInputFile, numFilesFound, numFilesProcessed);
 			string filenameWithExtension = Path.GetFileName(currentInputFile);
 			string extensionIncludingDot = Path.GetExtension(currentInputFile);
 			
 			if (!extensionIncludingDot.Equals(".ssd", StringComparison.InvariantCultureIgnoreCase) && !extensionIncludingDot.Equals(".dsd", StringComparison.InvariantCultureIgnoreCase))
 			{
-				numFilesIgnoredThisIsNotSSD++;
-				BBCUtils.WriteLine("\nIgnoring input file " + nextInputDiskImageFilePath + " - only.ssd and .dsd files are valid", BBCUtils.exclusionDetailColour, outputFormat);
+				numFilesIgnored++;
+				BBCUtils.WriteLine("\nIgnoring input file " + inputInProgress + " - only.ssd and .dsd files are valid", BBCUtils.exclusionDetailColour, outputFormat);
 			}
 			else
 			{
-				if (BBCUtils.StringMatchesOneInList(exclusionSubstringList, currentInputFile, out string? thisDirectoryOrSearchTerm))
+				if (BBCUtils.StringMatchesOneInList(exclusionSubstringList, currentInputFile, out string? matchedExclusionListItem))
 				{
 					numFilesExcluded++;
-					BBCUtils.WriteLine($"Excluding {nextInputDiskImageFilePath} due to --exclude list item \"{thisDirectoryOrSearchTerm}\"", BBCUtils.exclusionDetailColour, outputFormat);
+					BBCUtils.WriteLine($"Excluding {inputInProgress} due to --exclude list item \"{matchedExclusionListItem}\"", BBCUtils.exclusionDetailColour, outputFormat);
 				}
 				else
 				{
 					string outputFileNameForThisInputFile = "";
-					string jsonName = "";
+					string outputFileFolder = "";
 					if (outputFilePath != null && outputFilePath != "")
 					{
-						outputFileNameForThisInputFile = BBCUtils.GenerateSafeOutputFileNameAndExtensionFromWildcard(outputFilePath, filenameWithExtension, outputFormat, out jsonName, out hasChangedOverwriteDecision);
+						outputFileNameForThisInputFile = BBCUtils.GenerateSafeOutputFileNameAndExtensionFromWildcard(outputFilePath, filenameWithExtension, outputFormat, out outputFileFolder, out outputIsWildcard);
 						string filenameForMessageIfSkipping = "Skipping " + filenameWithExtension + " to avoid overwriting existing output file.";
 
 						FileCreationResult checkOutputResult = BBCUtils.OpenOutputFileWithOverwriteChecking(promptBeforeOverwriting, outputFileNameForThisInputFile, outputFormat,
@@ -84,7 +81,7 @@ internal class Program
 						// and the image is skipped without being read.
 						if (checkOutputResult == FileCreationResult.Failure || checkOutputResult == FileCreationResult.DoNotOverwrite)
 						{
-							numFilesIgnoredThisIsNotSSD++;
+							numFilesIgnored++;
 							continue;
 						}
 						if (checkOutputResult == FileCreationResult.OverwriteAll)
@@ -96,7 +93,7 @@ internal class Program
 					}
 					try
 					{
-						BBCUtils.WriteLine("BBCReadDiskImage processing " + nextInputDiskImageFilePath, BBCUtils.informationalColour, outputFormat);
+						BBCUtils.WriteLine("BBCReadDiskImage processing " + inputInProgress, BBCUtils.informationalColour, outputFormat);
 						DiskType diskType = DiskType.DSD;
 						// Only the three characters after the dot are checked, so ".ssd" in any
 						// case gives a single-sided image; every other accepted extension, which
@@ -114,7 +111,7 @@ internal class Program
 						int finalSide = side >= 0 ? side : numSidesOnDisk - 1;
 						// We need the disk title in the first 12 bytes of sector 0 and sector 1 in order to display the 'U'ppy adjusted titles but
 						// can't have an internal variable length list and a byte array in the same local method, so there's this separate array.
-						string[] diskTitleBytes = new string[2];
+						string[] diskTitles = new string[2];
 						using (BinaryReader reader = new BinaryReader(File.Open(currentInputFile, FileMode.Open, FileAccess.Read, FileShare.Read), Encoding.ASCII))
 						{
 							for (int currentSide = startingSide; currentSide <= finalSide; currentSide++)
@@ -136,37 +133,37 @@ internal class Program
 									// The titles are stored per side so the later whole-disk dump
 									// can show both; a side that fails to read leaves its entry
 									// null.
-									diskTitleBytes[currentSide] = diskTitleForThisSide;
+									diskTitles[currentSide] = diskTitleForThisSide;
 									WriteOutFilenamesLikeBBCStarCat(allFilenamesForAlphabetizing, outputFormat);
 									if (showInfo)
 									{
 										WriteOutFilenamesLikeStarInfo(fileInfoList, showFpos, outputFormat);
 									}
-									numExportedFilesExported += PerformExportsAndWriteResults(exportFileList, directoryList, ref promptBeforeOverwriting, exportedFiles, currentInputFile,
-																							  jsonName, numSidesOnDisk, fileInfoList, sideForDisplay);
+									numFilesExported += PerformExportsAndWriteResults(exportFileList, directoryList, ref promptBeforeOverwriting, exportedFiles, currentInputFile,
+																							  outputFileFolder, numSidesOnDisk, fileInfoList, sideForDisplay);
 									
-									numFilesMatchingSearch += PerformSearchesndWriteResults(searchSubstringList, directoryList, searchMatches,
+									numFilesMatchingSearch += PerformSearchesAndWriteResults(searchSubstringList, directoryList, searchMatches,
 																							currentInputFile, fileInfoList, sideForDisplay);
 								}
 							}
 							if (diskDump)
 							{
 								BBCUtils.WriteLine("Loading Disk Image " + filenameWithExtension, BBCUtils.informationalColour, outputFormat, OutputFork.SingleOutput);
-								BBCUtils.DumpDiskImage(reader, currentInputFile ?? "", diskType, 80, diskTitleBytes, outputFormat);
+								BBCUtils.DumpDiskImage(reader, currentInputFile ?? "", diskType, 80, diskTitles, outputFormat);
 							}
-							BBCUtils.WriteLine("BBCReadDiskImage Success: " + nextInputDiskImageFilePath, BBCUtils.informationalColour, outputFormat);
+							BBCUtils.WriteLine("BBCReadDiskImage Success: " + inputInProgress, BBCUtils.informationalColour, outputFormat);
 							// Output is reported as "appended to" only when the file name did not
 							// change for this image and an earlier image has already written to
 							// it.
-							BBCUtils.WriteLine($"Output{ (hasChangedOverwriteDecision || numFilesExportsAttempted == 0 ? "" : " appended to")}: {(BBCUtils.OutputIsRedirectedToFile() ? outputFileNameForThisInputFile : "<Console>")}{(numFilesProcessed < numFilesFound ? "\n" : "")}", BBCUtils.informationalColour, outputFormat);
-							if (hasChangedOverwriteDecision || numFilesExportsAttempted == 0)
+							BBCUtils.WriteLine($"Output{ (outputIsWildcard || numImagesRead == 0 ? "" : " appended to")}: {(BBCUtils.OutputIsRedirectedToFile() ? outputFileNameForThisInputFile : "<Console>")}{(numFilesProcessed < numFilesFound ? "\n" : "")}", BBCUtils.informationalColour, outputFormat);
+							if (outputIsWildcard || numImagesRead == 0)
 							{
 								if (BBCUtils.OutputIsRedirectedToFile())
 								{
-									outputFilesForSearch.Add(outputFileNameForThisInputFile);
+									outputFilesForBrowser.Add(outputFileNameForThisInputFile);
 								}
 							}
-							numFilesExportsAttempted++;
+							numImagesRead++;
 						}
 					}
 					catch (Exception ex)
@@ -178,7 +175,7 @@ internal class Program
 						// The HTML or BBCode body is closed and output goes back to stdout only
 						// when each input image gets its own output file, so the next image starts
 						// a fresh document.
-						if (hasChangedOverwriteDecision && numFilesFound > 1)
+						if (outputIsWildcard && numFilesFound > 1)
 						{
 							switch (outputFormat)
 							{
@@ -203,12 +200,12 @@ internal class Program
 
 		if (openOutputFilesInBrowser)
 		{
-			BBCUtils.StartBrowserWithFileList(outputFilesForSearch);
+			BBCUtils.StartBrowserWithFileList(outputFilesForBrowser);
 		}
-		BBCUtils.ExitAndRestoreEvironment($"\nBBCReadDiskImage processed {numFilesFound} disk image file{(numFilesFound == 1 ? "" : "s")}, ignored {numFilesIgnoredThisIsNotSSD}, excluded {numFilesExcluded}, and exported {numExportedFilesExported} file{(numExportedFilesExported == 1 ? "" : "s")} from the images\n", outputFormat);
+		BBCUtils.ExitAndRestoreEvironment($"\nBBCReadDiskImage processed {numFilesFound} disk image file{(numFilesFound == 1 ? "" : "s")}, ignored {numFilesIgnored}, excluded {numFilesExcluded}, and exported {numFilesExported} file{(numFilesExported == 1 ? "" : "s")} from the images\n", outputFormat);
 	}
 
-	private static int PerformSearchesndWriteResults(string[] searchSubstringList, string[] directoryList, List<string> searchMatches, string nextInputDiskImageFilePath, BBCFileInfo[] fileInfoList, string drive)
+	private static int PerformSearchesAndWriteResults(string[] searchSubstringList, string[] directoryList, List<string> searchMatches, string nextInputDiskImageFilePath, BBCFileInfo[] fileInfoList, string drive)
 	{
 		int numFilesMatchingSearch = 0;
 		string? thisSearchTerm = default;
@@ -246,16 +243,16 @@ internal class Program
 					string prefix = $"{drive}_{fileInfo.directory}.";
 
 					string exportedFileNameAndPath = Path.Join(outputFileFolder, ToExportFileName(prefix + fileInfo.fileName.Trim()));
-					int exportedLengthRedundant = ExportFile(nextInputDiskImageFilePath ?? "", exportedFileNameAndPath, numSides, fileInfo.side, fileInfo.fileStartSector, fileInfo.fileLength,
+					int exportedLength = ExportFile(nextInputDiskImageFilePath ?? "", exportedFileNameAndPath, numSides, fileInfo.side, fileInfo.fileStartSector, fileInfo.fileLength,
 															  ref promptBeforeOverwriting);
 					// The .INF file is written only with its data file, so a declined overwrite
 					// keeps both as they were.
-					if (exportedLengthRedundant >= 0)
+					if (exportedLength >= 0)
 					{
 						CreateMatchingInfoFile(exportedFileNameAndPath, fileInfo);
 						numFilesExported++;
 					}
-					exportedFiles.Add($"{(exportedLengthRedundant >= 0 ? "Exported" : "Skipped exporting")} :{drive}.{fileInfo.directory}.{fileInfo.fileName} to {exportedFileNameAndPath}");
+					exportedFiles.Add($"{(exportedLength >= 0 ? "Exported" : "Skipped exporting")} :{drive}.{fileInfo.directory}.{fileInfo.fileName} to {exportedFileNameAndPath}");
 				}
 			}
 		}
@@ -393,7 +390,7 @@ internal class Program
 			promptBeforeOverwrite = false;
 		}
 
-		int lengthRedundant = 0;
+		int lengthExported = 0;
 
 		using (BinaryReader reader = new BinaryReader(File.Open(inputDiskFile, FileMode.Open, FileAccess.Read, FileShare.Read), Encoding.ASCII))
 		using (BinaryWriter writer = new BinaryWriter(File.Open(exportFilePath, FileMode.Create, FileAccess.Write, FileShare.Read), Encoding.ASCII))
@@ -411,15 +408,15 @@ internal class Program
 				reader.BaseStream.Position = byteOffsetInAllSectors;
 				// The final sector is partial: for a length of 0x1234 this takes 18 full sectors
 				// (0x1200 bytes) and then 0x34 bytes from the 19th.
-				int numBytesToRead = remainingBytesInFile < 256 ? remainingBytesInFile : 256;
+				int numBytesToRead = remainingBytesInFile < BBCUtils.BytesPerSector ? remainingBytesInFile : BBCUtils.BytesPerSector;
 				byte[] byteRead = reader.ReadBytes(numBytesToRead);
 				writer.Write(byteRead);
 				sectorBeingReadFromDisk++;
 				remainingBytesInFile -= numBytesToRead;
-				lengthRedundant += numBytesToRead;
-			};
+				lengthExported += numBytesToRead;
+			}
 		}
-		return lengthRedundant;
+		return lengthExported;
 	}
 
 	public static void CreateMatchingInfoFile(string correspondingExportFilePath, in BBCFileInfo fileInfo)
@@ -577,11 +574,7 @@ internal class Program
 							}
 							else
 							{
-								errorMessageDetail = "Valid values for --side are 0, 1, or *";
-								if (!readOk || (side != 0 && side != 1))
-								{
-									errorMessageDetail = "Valid values for --side are 0, 1, or *, but you used " + arg[7..(arg.Length)];
-								}
+								errorMessageDetail = "Valid values for --side are 0, 1, or *, but you used " + remainderOfString;
 								argumentValidity = ArgumentValidity.Invalid;
 								break;
 							}
@@ -651,8 +644,8 @@ internal class Program
 					validityCheckArg += validityCheckArg.EndsWith('.') ? "?sd" : ".?sd";
 				}
 
-				FilePathValidity line = BBCUtils.ValidateFile(validityCheckArg??"", out string? fullyQualifiedInputFile, currentDirectory);
-				if (line == FilePathValidity.Exists || line == FilePathValidity.Wildcard)
+				FilePathValidity pathValidity = BBCUtils.ValidateFile(validityCheckArg??"", out string? fullyQualifiedInputFile, currentDirectory);
+				if (pathValidity == FilePathValidity.Exists || pathValidity == FilePathValidity.Wildcard)
 				{
 					// Remember, we've just established this argument doesn't start with '-' or '/'
 					if (inputFilePath == "")
@@ -672,7 +665,7 @@ internal class Program
 							break;
 						}
 					}
-					if (line == FilePathValidity.Wildcard)
+					if (pathValidity == FilePathValidity.Wildcard)
 					{
 						argumentValidity = ArgumentValidity.ValidWithWildcards;
 					}
@@ -691,7 +684,7 @@ internal class Program
 						{
 							// An output path is accepted only when its syntax is valid and the
 							// file does not exist yet; any other invalid path is rejected.
-							if (line != FilePathValidity.DoesNotExist)
+							if (pathValidity != FilePathValidity.DoesNotExist)
 							{
 								// The file didn't exist or is invalid, so we got this far, but it should still fail, and we don't want null reference complaints
 								errorMessageDetail = "File path " + arg + " has valid syntax but may be nonexistent or inaccesible";
