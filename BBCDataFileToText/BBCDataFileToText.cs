@@ -23,9 +23,9 @@ class BBCDataFileToText
                                                              out bool openOutputFilesInBrowser, out bool forceDataValid,
                                                              out bool hexDump, out bool asciiDump,
                                                              out string[] exclusionSubstringList,
-                                                             out string programVersionString);
+                                                             out string errorMessageDetail);
 
-        BBCUtils.CheckArgParseResultsAndSaveEnvironment(argumentValidity, programVersionString,
+        BBCUtils.CheckArgParseResultsAndSaveEnvironment(argumentValidity, errorMessageDetail,
                                                               new BBCUtils.ShowHelpDelegate(ShowHelp));
 
         // Program variables
@@ -133,9 +133,9 @@ class BBCDataFileToText
                     continue;
                 }
 
-                int bytesProcessed = 0;
+                int valuesRead = 0;
 
-                // Hex and ASCII dumps read the whole file into memory and leave bytesProcessed at
+                // Hex and ASCII dumps read the whole file into memory and leave valuesRead at
                 // 0, so they always report the informational "not a data file" line below rather
                 // than Success.
                 if (hexDump)
@@ -154,12 +154,12 @@ class BBCDataFileToText
                 }
                 else
                 {
-                    bytesProcessed = BBCUtils.ReadDataFileAndWriteToOutput(inputFile, outputFormat,
+                    valuesRead = BBCUtils.ReadDataFileAndWriteToOutput(inputFile, outputFormat,
                                                      escapeControlCodes, forceDataValid, br,
                                                      out _);
                 }
 
-                if (bytesProcessed > 0)
+                if (valuesRead > 0)
                 {
                     BBCUtils.WriteLine("BBCDataFileToText Success: " + inputXofN, BBCUtils.informationalColour, outputFormat);
                 }
@@ -424,15 +424,12 @@ class BBCDataFileToText
                     outputFormat = BBCUtils.GetFileFormatFromExtension(outputFilePath);
 
                     // Check for wildcards in output file and replace later from input filename, trap impossible wildcards
-                    string extensionPart = Path.GetFileNameWithoutExtension(outputFilePath);
-                    // Despite the variable names, namePart holds the extension (with its leading
-                    // dot) and extensionPart holds the name without extension; the checks below
-                    // rely on that swap, so renaming without swapping the calls would invert them.
-                    string namePart = Path.GetExtension(outputFilePath);
+                    string namePart = Path.GetFileNameWithoutExtension(outputFilePath);
+                    string extensionPart = Path.GetExtension(outputFilePath);
                     // An output extension ending in "sd" or containing '*' or '?' is refused so an
                     // output can never be written over an input file of the same kind.
-                    if (namePart.EndsWith("sd", StringComparison.InvariantCultureIgnoreCase)
-                     || namePart.Contains('*') || namePart.Contains('?'))
+                    if (extensionPart.EndsWith("sd", StringComparison.InvariantCultureIgnoreCase)
+                     || extensionPart.Contains('*') || extensionPart.Contains('?'))
                     {
                         errorMessageDetail = "The output file extension cannot contain wildcards to avoid the posibility of overwriting the input files.\nThe output file name part can be a wildcard, e.g. *.html would append .html to the input file name for the output.";
 
@@ -444,7 +441,7 @@ class BBCDataFileToText
                     // A lone "*" name is allowed so "*.html" maps each input name to an output
                     // name; "a*" or any "?" is rejected because only the whole-name wildcard can
                     // be substituted from the input file name.
-                    if ((extensionPart.Contains('*') && extensionPart.Length > 1) || extensionPart.Contains('?'))
+                    if ((namePart.Contains('*') && namePart.Length > 1) || namePart.Contains('?'))
                     {
                         errorMessageDetail = "Wildcard output must be of the form *.<extension> where <extension> contains no wildcards, for example *.html";
 
