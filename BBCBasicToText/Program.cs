@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Resources;
 using BBCMicroLibrary;
 
 /// <summary>
@@ -33,7 +32,7 @@ class Program
                                 out promptBeforeOverwriting, out openInBrowser, out exclusionList, out errorMessageDetail),
             errorMessageDetail, ShowHelp, false);
         var inputFileList = BBCUtils.GetInputFileList(inputFilePath, FileFormat.PlainText, recurseSubdirectoriesForWildcards,
-                                                        out string validatedInputPath, out string wildcard, out string anyBaseFolderName);
+                                                        out _, out string wildcard, out _);
         int inputFilesProcessed = 0, inputFilesIgnored = 0, inputFilesExcluded = 0, outputFilesCreated = 0;
         int filesFound = inputFileList.Length;
         var listOfFilesToOpenInBrowser = new List<string>();
@@ -48,7 +47,7 @@ class Program
         // The Ctrl+C handler is registered only after the start-up messages have been written.
         Console.CancelKeyPress += BBCUtils.CtrlCHandler;
 
-        bool beginHtmlOrBBCodeOutput = false;
+        bool outputIsWildcard = false;
 
         foreach (string inputFilePathCandidate in inputFileList)
         {
@@ -80,7 +79,7 @@ class Program
             // With no output path, results go to the console and outputPathCandidate stays "".
             if (outputFilePath != null && outputFilePath != "") {
                 // Use the output name with wildcard substitution.
-                outputPathCandidate = BBCUtils.GenerateSafeOutputFileNameAndExtensionFromWildcard(outputFilePath, inputFileName, outputFormat, out string subbedWildcard, out beginHtmlOrBBCodeOutput);
+                outputPathCandidate = BBCUtils.GenerateSafeOutputFileNameAndExtensionFromWildcard(outputFilePath, inputFileName, outputFormat, out _, out outputIsWildcard);
                 string overwriteFilePromptMessage = $"Skipping {inputFileName} to avoid overwriting existing output file.";
                 var createResult = BBCUtils.OpenOutputFileWithOverwriteChecking(promptBeforeOverwriting, outputPathCandidate, outputFormat, "Output file", overwriteFilePromptMessage);
                 switch (createResult) {
@@ -167,14 +166,14 @@ class Program
                         BBCUtils.WriteLine($"BBCBasicToText Success: {inputInProgress}, dialect {detectedBasicDialect}", BBCUtils.informationalColour, outputFormat);
                     }
 
-                    // The label says "appended to" only when no new HTML/BBCode document was begun
+                    // The label says "appended to" only when a single output gathers every input
                     // and an earlier file already produced output. The trailing newline separates
                     // files and is omitted after the last one.
-                    BBCUtils.WriteLine($"Output{(beginHtmlOrBBCodeOutput || outputFilesCreated == 0 ? "" : " appended to")}: {(BBCUtils.OutputIsRedirectedToFile() ? outputPathCandidate : "<Console>")}{(inputFilesProcessed < filesFound ? "\n" : "")}", BBCUtils.informationalColour, outputFormat); // console blocking
-                    // Only the first output, or each freshly begun HTML/BBCode document, is
+                    BBCUtils.WriteLine($"Output{(outputIsWildcard || outputFilesCreated == 0 ? "" : " appended to")}: {(BBCUtils.OutputIsRedirectedToFile() ? outputPathCandidate : "<Console>")}{(inputFilesProcessed < filesFound ? "\n" : "")}", BBCUtils.informationalColour, outputFormat); // console blocking
+                    // Only the first output, or each input's own output under a wildcard, is
                     // listed, so a file that receives appended output is not opened more than
                     // once.
-                    if (beginHtmlOrBBCodeOutput || outputFilesCreated == 0)
+                    if (outputIsWildcard || outputFilesCreated == 0)
                     {
                         if (BBCUtils.OutputIsRedirectedToFile())
                             listOfFilesToOpenInBrowser.Add(outputPathCandidate);
@@ -192,7 +191,7 @@ class Program
             finally
             {
                 // close the BODY and TABLE and divert output back to the Console and Stdout
-                if (beginHtmlOrBBCodeOutput && filesFound > 1)
+                if (outputIsWildcard && filesFound > 1)
                 {
                     // This finally block also runs when the try block hits a continue, as in the
                     // zero-length case.
@@ -341,11 +340,10 @@ class Program
                 else if ((arg.StartsWith('/') && arg.LastIndexOf('/') == 0) || (arg.StartsWith('-') && !arg.StartsWith("--")))
                 {
                     // Single-letter options can be combined after one '/' or '-', for example
-                    // "-sn"; a '/' with another '/' after it starts an absolute path. rest[1..]
+                    // "-sn"; a '/' with another '/' after it starts an absolute path. arg[1..]
                     // drops that leading character, so a lone "-" checks an empty string.
                     const string allowedLowercaseLetters = "abenors";
-                    string rest = arg;
-                    if (!BBCUtils.OnlyContainsAllowedLetters(allowedLowercaseLetters, rest[1..]))
+                    if (!BBCUtils.OnlyContainsAllowedLetters(allowedLowercaseLetters, arg[1..]))
                     {
                         errorMessageDetail = $"Unrecognized qualifier in {arg}";
                         // A combined option containing 'h' fails the allowed-letter check, and the
