@@ -439,17 +439,17 @@ namespace BBCMicroLibrary
             }
             else if (filesInList > 0)
             {
-                string fileListForIE = "";
+                string fileListForBrowser = "";
                 foreach (string fileString in fileList)
                 {
                     // Each path is quoted so that paths with spaces stay a single argument.
-                    fileListForIE += " " + "\"" + fileString + "\"";
+                    fileListForBrowser += " " + "\"" + fileString + "\"";
                 }
                 try
                 {
                     // Microsoft Edge seems not to mind if any file list arguments have forward or back slashes,
                     // but under a command shell back slashes are needed
-                    string argumentList = "/c start msedge --new-window " + (startMinimized ? "--start-minimized " : "") + fileListForIE;
+                    string argumentList = "/c start msedge --new-window " + (startMinimized ? "--start-minimized " : "") + fileListForBrowser;
                     ProcessStartInfo psi = new ProcessStartInfo();
                     psi.FileName = "cmd";
                     psi.Arguments = argumentList;
@@ -707,13 +707,7 @@ namespace BBCMicroLibrary
             {
                 WriteLine("Exception processing " + inputFilePath + "\nMessage:" + ex.Message, exceptionDetailColour, outputFormat, OutputFork.ForkToStderr);
             }
-            string[] returnList = new string[fileList.Count];
-            int index = 0;
-            foreach (string inputFile in fileList)
-            {
-                returnList[index++] = inputFile;
-            }
-            return returnList;
+            return fileList.ToArray();
         }
 
         public static void DisplayInputExclusionInformation(FileFormat outputFormat, string[] inputExclusionList)
@@ -738,11 +732,11 @@ namespace BBCMicroLibrary
             if (directoryList.Length != 0)
             {
                 WriteString("Filtering files on disk image by " + (directoryList.Length > 1 ? "these directories: " : "this directory: "), directoryDetailColour, outputFormat, OutputFork.ForkToStderr);
-                WriteLine(DirectoriesAsCommaSeparatedStrings(directoryList), directoryDetailColour, outputFormat, OutputFork.ForkToStderr);
+                WriteLine(DirectoriesAsSpaceSeparatedString(directoryList), directoryDetailColour, outputFormat, OutputFork.ForkToStderr);
             }
         }
 
-        public static string DirectoriesAsCommaSeparatedStrings(string[] directoryList)
+        public static string DirectoriesAsSpaceSeparatedString(string[] directoryList)
         {
             string allDirectories = "";
             foreach (string directory in directoryList)
@@ -1135,7 +1129,7 @@ namespace BBCMicroLibrary
                         string lineNumberAsString = $"{((indentStyle != IndentStyle.None) ? " " : "")}{lineNumberAfterGoto}";
                         // Handily, being as close to original line content as we can, the line number after GOTO will be in sequential text after the GOTO token,
                         // and it seems appropriate to call GOTO token a "keyword" for hightlighting purposes
-                        textRuns.AddRange(new[] { new TextRun(lineNumberColour, lineNumberAsString) });
+                        textRuns.Add(new TextRun(lineNumberColour, lineNumberAsString));
                     }
                     else
                     {
@@ -1155,19 +1149,18 @@ namespace BBCMicroLibrary
                     // of single-byte entries in the token table.
                     Tuple<byte, byte, byte> tokenMapEntry = new Tuple<byte, byte, byte>(currentByte, nextByte, nextNextByte);
                     string nextString = "";
-                    bool tokenMapEntryWasfound = true;
+                    bool tokenMapEntryWasNotFound = true;
                     if (!insideAString && !insideARemStatement && !insideDataStatement)
                     {
-                        // The variable name is inverted: it is true when the lookup failed, so the
-                        // byte is printed as a literal character.
-                        tokenMapEntryWasfound = !(deTokenizeMap.TryGetValue(tokenMapEntry, out nextString));
+                        // When the lookup fails the byte is printed as a literal character.
+                        tokenMapEntryWasNotFound = !deTokenizeMap.TryGetValue(tokenMapEntry, out nextString);
                     }
-                    if (tokenMapEntryWasfound || insideAString || insideARemStatement || insideDataStatement)
+                    if (tokenMapEntryWasNotFound || insideAString || insideARemStatement || insideDataStatement)
                     {
                         if (IsNonPrintableCharacter(currentByte) && escapeControlCodes)
                         {
                             TextRun workRun = WriteEscapedByte(currentByte, outputFormat, forceHex: true, suppressOutput: true);
-                            textRuns.AddRange(new[] { workRun });
+                            textRuns.Add(workRun);
                             nextString = workRun.Text;
                             // Black is used as a marker meaning the escaped run has already been
                             // added, so the general add below skips it.
@@ -1229,7 +1222,7 @@ namespace BBCMicroLibrary
                     }
                     if (wordColour != ConsoleColor.Black)
                     {
-                        textRuns.AddRange(new[] { new TextRun(wordColour, nextString) });
+                        textRuns.Add(new TextRun(wordColour, nextString));
                     }
                     returnLine += nextString;
                 }
@@ -1284,10 +1277,10 @@ namespace BBCMicroLibrary
 
         public static void HandleMultiByteAndAmbiguousTokens(byte[] lineData, ref int caseBlockLevel, ref int currentByteIndex, byte nextByte, ref byte nextBytePlusOne, ref byte nextBytePlusTwo)
         {
-            int bytesLeft = lineData.Length;
+            int lineLength = lineData.Length;
             // Each branch reads ahead only while at least one more byte is left, so indexing past
             // the end of lineData never happens.
-            if (nextByte == 0x42 && bytesLeft - currentByteIndex > 1)
+            if (nextByte == 0x42 && lineLength - currentByteIndex > 1)
             {
                 nextBytePlusOne = lineData[++currentByteIndex];
                 if (nextBytePlusOne != 0x59)
@@ -1301,7 +1294,7 @@ namespace BBCMicroLibrary
 
                 }
             }
-            else if (nextByte == 0xb8 && bytesLeft - currentByteIndex > 1)
+            else if (nextByte == 0xb8 && lineLength - currentByteIndex > 1)
             {
                 nextBytePlusOne = lineData[++currentByteIndex];
                 if (nextBytePlusOne != 0x50)
@@ -1311,7 +1304,7 @@ namespace BBCMicroLibrary
                     return;
                 }
             }
-            else if (nextByte == 0xc6 && bytesLeft - currentByteIndex > 1)
+            else if (nextByte == 0xc6 && lineLength - currentByteIndex > 1)
             {
                 nextBytePlusOne = lineData[++currentByteIndex];
                 if (nextBytePlusOne != 0x8f)
@@ -1321,7 +1314,7 @@ namespace BBCMicroLibrary
                     return;
                 }
             }
-            else if (nextByte == 0xc7 && bytesLeft - currentByteIndex > 1)
+            else if (nextByte == 0xc7 && lineLength - currentByteIndex > 1)
             {
                 nextBytePlusOne = lineData[++currentByteIndex];
                 // A two-byte extension follows
@@ -1337,7 +1330,7 @@ namespace BBCMicroLibrary
                     return;
                 }
             }
-            else if (nextByte == 0xc8 && bytesLeft - currentByteIndex > 1)
+            else if (nextByte == 0xc8 && lineLength - currentByteIndex > 1)
             {
                 nextBytePlusOne = lineData[++currentByteIndex];
                 // A second byte of 0x8e or above forms a two-byte token, for example C8 8E for CASE.
@@ -1348,7 +1341,7 @@ namespace BBCMicroLibrary
                 // If we didn't find OF further on in the line make the value of nextBytePlusTwo invalid to focus on single C8 words
                 bool foundOFFurtherDownLine = false;
                 int scanIndex;
-                for (scanIndex = currentByteIndex; scanIndex < bytesLeft; scanIndex++)
+                for (scanIndex = currentByteIndex; scanIndex < lineLength; scanIndex++)
                 {
                     if (lineData[scanIndex] == 0xca)
                     {
@@ -1376,7 +1369,7 @@ namespace BBCMicroLibrary
                     nextBytePlusTwo = 0xff;
                     return;
                 }
-                else if (bytesLeft - currentByteIndex > 1)
+                else if (lineLength - currentByteIndex > 1)
                 {
                     // Outside a case block, 0xc9 followed by 0x4f is taken as LISTO.
                     nextBytePlusOne = lineData[++currentByteIndex];
@@ -1463,29 +1456,29 @@ namespace BBCMicroLibrary
             else
             {
                 int currentCaseBlockLevel = 0;
-                byte lineNumLo;
+                byte lineNumHi;
                 // Loop until we reach the end marker, 0d ff, for the entire program
                 do
                 {
                     // For Acorn and Windows the first four bytes are different
-                    // Acorn: [OX_Value][Line_Num_lo][Line_Num_hi][Line_Length]
-                    // Win:   [Line_Length][Line_Num_hi][Line_Num_lo][OX_Value]
+                    // Acorn: [OX_Value][Line_Num_hi][Line_Num_lo][Line_Length]
+                    // Win:   [Line_Length][Line_Num_lo][Line_Num_hi]
                     byte lineLength;
-                    byte lineNumHi;
+                    byte lineNumLo;
                     if (basicFormat == BasicFileFormat.Acorn)
                     {
                         br.ReadByte();
                         totalBytesRead++;
-                        lineNumLo = br.ReadByte();
+                        lineNumHi = br.ReadByte();
                         totalBytesRead++;
                         // Catch the terminator halfway through the reads and forget about the rest
-                        if (lineNumLo == 0xff)
+                        if (lineNumHi == 0xff)
                         {
-                            // With continue, the do-while condition is tested next, and lineNumLo
+                            // With continue, the do-while condition is tested next, and lineNumHi
                             // being 0xff ends the loop there.
                             continue;
                         }
-                        lineNumHi = br.ReadByte();
+                        lineNumLo = br.ReadByte();
                         totalBytesRead++;
                         lineLength = br.ReadByte();
                         totalBytesRead++;
@@ -1493,16 +1486,13 @@ namespace BBCMicroLibrary
                     else
                     {
                         lineLength = br.ReadByte(); totalBytesRead++;
-                        lineNumHi = br.ReadByte(); totalBytesRead++;
                         lineNumLo = br.ReadByte(); totalBytesRead++;
+                        lineNumHi = br.ReadByte(); totalBytesRead++;
                     }
                     // Handle the final line number FFFF bytes on Windows
-                    if (lineNumLo != 0xff)
+                    if (lineNumHi != 0xff)
                     {
-                        // For Acorn files the first byte read is the high byte and the second the
-                        // low byte, so multiplying lineNumLo by 256 gives the true number; e.g.
-                        // bytes 00 0A give line 10.
-                        int currentLineNumber = lineNumLo * BytesPerSector + lineNumHi;
+                        int currentLineNumber = lineNumHi * 256 + lineNumLo;
                         // Now 4 is 3, this changed to account for the extra 0x0d byte that follows the terminator byte 0x00 
                         // in Windows and SDL versions, and has been accounted for in some tests and not others
                         lineLength -= 4;
@@ -1519,14 +1509,14 @@ namespace BBCMicroLibrary
                         // Write a BBC BASIC line - some variations are in here
                         ConvertBasicLineDataToString(currentLineNumber, ref lineData, suppressLineNumbers, indentStyle, escapeControlCodes, ref indentLevel, ref currentCaseBlockLevel, outputFormat);
                     }
-                } while (lineNumLo != 0xff && totalBytesRead < numberOfBytesToRead);
+                } while (lineNumHi != 0xff && totalBytesRead < numberOfBytesToRead);
             }
             return basicFormat;
         }
 
         private static int HandleInvalidFile(string inputFileFullPath, FileFormat outputFormat, bool escapeControlCodes, int numberOfEscapedBinaryValuesPerLine, int numberOfBytesToRead, BinaryReader br, byte[] firstFourBytes)
         {
-            string messageString = $"Input file " + Path.GetFileName(inputFileFullPath) + " is not tokenized BBC BASIC. ";
+            string messageString = "Input file " + Path.GetFileName(inputFileFullPath) + " is not tokenized BBC BASIC. ";
             byte[] fileContents = br.ReadBytes(numberOfBytesToRead);
             int fileSize = fileContents.Length;
             bool thisIsAPlainTextFile = true;
@@ -1577,7 +1567,7 @@ namespace BBCMicroLibrary
             BasicFileFormat fileFormat = BasicFileFormat.Invalid;
             // Zero and populate
             br.BaseStream.Position = 0;
-            firstFourBytes = br.ReadBytes(4); ;
+            firstFourBytes = br.ReadBytes(4);
             br.BaseStream.Position = (br.BaseStream.Length - 4);
             byte[] lastFourBytes = br.ReadBytes(4);
             // Does this look like a Windows/SDL version
@@ -1629,7 +1619,7 @@ namespace BBCMicroLibrary
                         switch (indicator)
                         {
                             case 0x00:
-                                byte str_len = br.ReadByte(); ; fileByteIndex++;
+                                byte str_len = br.ReadByte(); fileByteIndex++;
                                 // A string longer than 12 characters would not fit the 12-wide
                                 // column, so it starts a new output line and fills the row.
                                 if (str_len > 12)
@@ -1750,7 +1740,7 @@ namespace BBCMicroLibrary
                             // stops.
                             validFooterFound = false;
                             break;
-                    };
+                    }
                 } while (validFooterFound && fileByteIndex < length_of_file);
                 // The values must end exactly at the end of the file
                 validFooterFound = validFooterFound ? length_of_file == fileByteIndex : validFooterFound;
@@ -1771,14 +1761,14 @@ namespace BBCMicroLibrary
         private static float DecodeFloat(byte[] floatingPointData)
         {
             // The first byte after the reversal is the exponent, stored with an excess-128 bias.
-            int exponent = (int)floatingPointData[0] - 128;
+            int exponent = floatingPointData[0] - 128;
             // The top bit of the first mantissa byte holds the sign, which frees it to be replaced
             // by the implied leading 1.
             int sign = (floatingPointData[1] & 128) != 0 ? -1 : 1;
             int valueInLog = (floatingPointData[1] & 127) | 128;
-            uint binaryGroup1 = (uint)floatingPointData[2];
-            uint binaryGroup2 = (uint)floatingPointData[3];
-            uint binaryGroup3 = (uint)floatingPointData[4];
+            uint binaryGroup1 = floatingPointData[2];
+            uint binaryGroup2 = floatingPointData[3];
+            uint binaryGroup3 = floatingPointData[4];
             // Assembles a 32-bit mantissa with the implied top bit forced on, then scales by
             // 2^(exponent-32); e.g. bytes 81 00 00 00 00 give exponent 1, mantissa 0x80000000, so
             // 2^31 * 2^-31 = 1.
@@ -2026,21 +2016,21 @@ namespace BBCMicroLibrary
                 // The sector 1 fields for entry n begin at 8 + 8n as little-endian words for load,
                 // exec and length, then a byte of high bits, then the start sector.
                 Buffer.BlockCopy(catalogSectorOne, 8 + 8 * fileIndex, lengthWordAndHalfByte, 0, 2);
-                int loadAddress16Bit = BytesPerSector * lengthWordAndHalfByte[1] + lengthWordAndHalfByte[0];
+                int loadAddress16Bit = 256 * lengthWordAndHalfByte[1] + lengthWordAndHalfByte[0];
                 Buffer.BlockCopy(catalogSectorOne, 8 + 8 * fileIndex + 2, lengthWordAndHalfByte, 0, 2);
-                int executionAddress16Bit = BytesPerSector * lengthWordAndHalfByte[1] + lengthWordAndHalfByte[0];
+                int executionAddress16Bit = 256 * lengthWordAndHalfByte[1] + lengthWordAndHalfByte[0];
                 Buffer.BlockCopy(catalogSectorOne, 8 + 8 * fileIndex + 4, lengthWordAndHalfByte, 0, 2);
-                int fileLength16Bit = BytesPerSector * lengthWordAndHalfByte[1] + lengthWordAndHalfByte[0];
+                int fileLength16Bit = 256 * lengthWordAndHalfByte[1] + lengthWordAndHalfByte[0];
                 // Now deal with the additional high-order bits for the above used in the Watford, Opus DDOS and Solidisk File systems
                 byte[] additionalAddressInformationHalfByte = new byte[1];
                 Buffer.BlockCopy(catalogSectorOne, 8 + 8 * fileIndex + 6, additionalAddressInformationHalfByte, 0, 1);
                 // Use the Load Address bits from the last byte to calculate three bytes for the load address
                 int loadAddressLast4Bits = (additionalAddressInformationHalfByte[0] & 0x0c);
-                loadAddressLast4Bits = (loadAddressLast4Bits != 0) ? Convert.ToInt32(0x0ff) << 16 : 0;
+                loadAddressLast4Bits = (loadAddressLast4Bits != 0) ? 0xff << 16 : 0;
                 loadAddress16Bit += loadAddressLast4Bits;
                 // Use the Execution Address byte to do the same for the execution address
                 int executionAddressLast4Bits = (additionalAddressInformationHalfByte[0] & 0xc0);
-                executionAddressLast4Bits = (executionAddressLast4Bits != 0) ? Convert.ToInt32(0x0ff) << 16 : 0;
+                executionAddressLast4Bits = (executionAddressLast4Bits != 0) ? 0xff << 16 : 0;
                 executionAddress16Bit += executionAddressLast4Bits;
                 // Finally, handle the Length and Start Sector bits
                 int fileLengthLast4Bits = (additionalAddressInformationHalfByte[0] & 0x30);
@@ -2062,7 +2052,7 @@ namespace BBCMicroLibrary
                 if (directoryList.Length != 0 && !StringMatchesOneInList(directoryList, directory, out _))
                 {
                     WriteString($"File :{drive}.{directory}.{filename} skipped, no match with directory list: ", directoryDetailColour, outputFormat, OutputFork.ForkToStderr);
-                    WriteLine(DirectoriesAsCommaSeparatedStrings(directoryList) ?? ""+"", directoryDetailColour, outputFormat, OutputFork.ForkToStderr);
+                    WriteLine(DirectoriesAsSpaceSeparatedString(directoryList), directoryDetailColour, outputFormat, OutputFork.ForkToStderr);
                 }
                 // No need to filter for directory, or this is a match - process the file
                 else
@@ -2099,13 +2089,13 @@ namespace BBCMicroLibrary
             // The header shows the track and sector in decimal and the logical sector number in
             // hex.
             WriteLine($"{Path.GetFileName(diskFileName),-12} - {diskTitle,12} :{drive} T{trackOnDisk:D2}/S{sectorOnTrack:D2} ({sectorNumber:x3})", highlightColour, outputFormat);
-            int bytesPerLine = BytesPerSector;
-            // Don't output the whole sector of data as the last four locations on the track are spare
+            int startOfForcedHex = BytesPerSector;
+            // Past its first four bytes, the end of the disk title, sector 1 holds numbers, so they are shown in hex
             if (sectorNumber == 1)
             {
-                bytesPerLine = 4;
+                startOfForcedHex = 4;
             }
-            BBCUtils.WriteBinaryDataAsEscapedString(outputFormat, 32, ref dataForSector, bytesPerLine);
+            BBCUtils.WriteBinaryDataAsEscapedString(outputFormat, 32, ref dataForSector, startOfForcedHex);
         }
 
         /// <summary>
@@ -2115,7 +2105,7 @@ namespace BBCMicroLibrary
         public static int CalculateOffsetInDiskImage(int numSides, int side, int sector, out int track, out int sectorOnTrack)
         {
             // Get the track using the 10 sectors on a track in the image and keeping publicly visible
-            track = sector/10;
+            track = sector / SectorsPerTrack;
             // Work out were we are on the track
             sectorOnTrack = sector % SectorsPerTrack;
             // Calculate byte offset in the disk image
@@ -2202,9 +2192,6 @@ namespace BBCMicroLibrary
                             byte[] dataForSector = fileContents[offset..endOffset];
                             // Dump each sector
                             DumpSector(diskFileName, outputFormat, diskTitles[side], drive, sector, trackOnDisk, sectorOnTrack, dataForSector);
-                            // This increment has no effect because sector is recalculated on each
-                            // iteration.
-                            sector++;
                         }
                         // Term if short of a sector's worth of data
                         else
@@ -2216,7 +2203,7 @@ namespace BBCMicroLibrary
                 }
                 WriteErrorLine("", ConsoleColor.White);
             }
-            WriteErrorLine("Finished dumping disk image\n", ConsoleColor.White); ;
+            WriteErrorLine("Finished dumping disk image\n", ConsoleColor.White);
         }
 
         /// <summary>
