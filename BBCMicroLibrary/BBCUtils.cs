@@ -2012,15 +2012,15 @@ namespace BBCMicroLibrary
                 // Decode file name, in the first 7 bytes, without the spaces that pad it
                 string filename = Encoding.Latin1.GetString(thisCatalogEntry, 0, 7).TrimEnd();
                 // Extract the load address, execution address, and file length
-                byte[] lengthWordAndHalfByte = new byte[2];
+                byte[] littleEndianWord = new byte[2];
                 // The sector 1 fields for entry n begin at 8 + 8n as little-endian words for load,
                 // exec and length, then a byte of high bits, then the start sector.
-                Buffer.BlockCopy(catalogSectorOne, 8 + 8 * fileIndex, lengthWordAndHalfByte, 0, 2);
-                int loadAddress16Bit = 256 * lengthWordAndHalfByte[1] + lengthWordAndHalfByte[0];
-                Buffer.BlockCopy(catalogSectorOne, 8 + 8 * fileIndex + 2, lengthWordAndHalfByte, 0, 2);
-                int executionAddress16Bit = 256 * lengthWordAndHalfByte[1] + lengthWordAndHalfByte[0];
-                Buffer.BlockCopy(catalogSectorOne, 8 + 8 * fileIndex + 4, lengthWordAndHalfByte, 0, 2);
-                int fileLength16Bit = 256 * lengthWordAndHalfByte[1] + lengthWordAndHalfByte[0];
+                Buffer.BlockCopy(catalogSectorOne, 8 + 8 * fileIndex, littleEndianWord, 0, 2);
+                int loadAddress16Bit = 256 * littleEndianWord[1] + littleEndianWord[0];
+                Buffer.BlockCopy(catalogSectorOne, 8 + 8 * fileIndex + 2, littleEndianWord, 0, 2);
+                int executionAddress16Bit = 256 * littleEndianWord[1] + littleEndianWord[0];
+                Buffer.BlockCopy(catalogSectorOne, 8 + 8 * fileIndex + 4, littleEndianWord, 0, 2);
+                int fileLength16Bit = 256 * littleEndianWord[1] + littleEndianWord[0];
                 // Now deal with the additional high-order bits for the above used in the Watford, Opus DDOS and Solidisk File systems
                 byte[] additionalAddressInformationHalfByte = new byte[1];
                 Buffer.BlockCopy(catalogSectorOne, 8 + 8 * fileIndex + 6, additionalAddressInformationHalfByte, 0, 1);
@@ -2038,13 +2038,13 @@ namespace BBCMicroLibrary
                 fileLengthLast4Bits <<= 12;
                 fileLength16Bit += fileLengthLast4Bits;
                 // 10 bits of Start sector are made up from everything held in the 8th byte
-                byte[] bits910OfStartSectorBytes = new byte[1];
-                Buffer.BlockCopy(catalogSectorOne, 8 + 8 * fileIndex + 7, bits910OfStartSectorBytes, 0, 1);
+                byte[] startSectorLowByte = new byte[1];
+                Buffer.BlockCopy(catalogSectorOne, 8 + 8 * fileIndex + 7, startSectorLowByte, 0, 1);
                 // Bits 0 and 1 are bits 8 and 9 of the start sector, which gives a range of 0 to
                 // 1023.
                 int bits910 = (additionalAddressInformationHalfByte[0] & 0x03);
                 bits910 <<= 8;
-                int startSector10Bits = bits910OfStartSectorBytes[0] + bits910;
+                int startSector10Bits = startSectorLowByte[0] + bits910;
                 // Handle the directory check here, skipping this file if its directory is not in the lsit of directories in which the user wants files
                 int offsetInDiskImage = CalculateOffsetInDiskImage(numSides, side, startSector10Bits, out int track, out int sectorOnTrack);
                 // When a directory filter is set, a file outside it is reported and left out, so
