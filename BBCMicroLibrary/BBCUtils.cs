@@ -1556,7 +1556,7 @@ namespace BBCMicroLibrary
                 WriteByteArrayInBasicProgramAstEscapedString(outputFormat, numberOfEscapedBinaryValuesPerLine, ref fileContents);
             }
             // The size returned is the number of bytes read, which is at most numberOfBytesToRead.
-            WriteLine("BBCBasicToText: processed " + CurrentInputXofNFile + ", " + inputFileFullPath + "", informationalColour, outputFormat, OutputFork.ForkToStderr);
+            WriteLine("BBCBasicToText: processed " + CurrentInputXofNFile + ", " + inputFileFullPath, informationalColour, outputFormat, OutputFork.ForkToStderr);
             // Return the size of the file
             return fileSize;
         }
@@ -1772,7 +1772,7 @@ namespace BBCMicroLibrary
             // Assembles a 32-bit mantissa with the implied top bit forced on, then scales by
             // 2^(exponent-32); e.g. bytes 81 00 00 00 00 give exponent 1, mantissa 0x80000000, so
             // 2^31 * 2^-31 = 1.
-            float result = (float)(uint)((valueInLog * 16777216) + (int)((ulong)binaryGroup1 * 65536UL) + (int)((ulong)binaryGroup2 * 256UL) + (int)binaryGroup3) * (float)Math.Pow(2.0, exponent - 32);
+            float result = (float)(uint)((valueInLog * 16777216) + (int)(binaryGroup1 * 65536) + (int)(binaryGroup2 * 256) + (int)binaryGroup3) * (float)Math.Pow(2.0, exponent - 32);
             if (sign < 0)
             {
                 result = -result;
